@@ -897,7 +897,7 @@ namespace Bootloader.CalviLor
         {
             bool bResult = false;
 
-            cTime.eDeltaFormat format = cTime.eDeltaFormat.ms;
+            cTime.eDeltaFormat format = cTime.eDeltaFormat.MILLISECOND;
             long delay_value = 60000; // 60s
             long start_offset = cTime.GetNow(format);
             do
@@ -935,7 +935,7 @@ namespace Bootloader.CalviLor
         {
             bool bResult = false;
 
-            cTime.eDeltaFormat format = cTime.eDeltaFormat.ms;
+            cTime.eDeltaFormat format = cTime.eDeltaFormat.MILLISECOND;
             long delay_value = 2000; // 2s
             long start_offset = cTime.GetNow(format);
             do
@@ -973,7 +973,7 @@ namespace Bootloader.CalviLor
         {
             bool bResult = false;
 
-            cTime.eDeltaFormat format = cTime.eDeltaFormat.ms;
+            cTime.eDeltaFormat format = cTime.eDeltaFormat.MILLISECOND;
             long delay_value = 2000; // 2s
             long start_offset = cTime.GetNow(format);
             int number_of_bytes = 0;
@@ -1011,7 +1011,7 @@ namespace Bootloader.CalviLor
         {
             bool bResult = false;
 
-            cTime.eDeltaFormat format = cTime.eDeltaFormat.ms;
+            cTime.eDeltaFormat format = cTime.eDeltaFormat.MILLISECOND;
             long delay_value = 2000; // 2s
             long start_offset = cTime.GetNow(format);
             do

@@ -4,6 +4,7 @@ using SupportLibrary.Delegates;
 
 namespace SupportLibrary.AsyncCall
 {
+	using Control = System.Windows.Forms.Control;
 	/// <summary>
 	/// Queues values from worker code and delivers them one per pool call to the handler from the
 	/// constructor. Nothing is queued until Start is called.

@@ -6,6 +6,7 @@ using System.Drawing;
 
 namespace SupportLibrary.ConfigurationHandler
 {
+    using File = System.IO.File;
     /**
      * Configuration handler that reads and writes name=value lines in a configuration file, either directly to the file or through a cache.
      * The lookup of items works the same way as in cConfigurationHandler.

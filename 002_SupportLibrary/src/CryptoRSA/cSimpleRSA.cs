@@ -1,4 +1,5 @@
 using System.Security.Cryptography;
+using SupportLibrary.Crypto;
 
 namespace SupportLibrary.CryptoRSA
 {

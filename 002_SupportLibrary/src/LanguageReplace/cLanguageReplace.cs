@@ -5,6 +5,7 @@ using System.Resources;
 
 namespace SupportLibrary.LanguageReplace
 {
+    using Control = System.Windows.Forms.Control;
     public static class cLanguageReplace
     {
         /// <summary>

@@ -3,6 +3,7 @@ using System.Windows.Forms;
 
 namespace SupportLibrary.LimitedText
 {
+    using Control = System.Windows.Forms.Control;
     /// <summary>
     /// Double-limited text.
     /// </summary>

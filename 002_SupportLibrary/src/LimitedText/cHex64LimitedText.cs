@@ -5,6 +5,7 @@ using SupportLibrary.Threading;
 
 namespace SupportLibrary.LimitedText
 {
+	using Control = System.Windows.Forms.Control;
 	public class cHex64LimitedText : cLimitedText
 	{
 		protected uint[] m_extend_to_number_of_nibbles;

@@ -3,6 +3,7 @@ using System.Windows.Forms;
 
 namespace SupportLibrary.LimitedText
 {
+    using Control = System.Windows.Forms.Control;
     /// <summary>
     /// Base limited text input class. Registers to Enter/Leave/PreviewKeyDown and provides a
     /// whole bunch of pre-assembled stuff. Then the registered control is updated without the

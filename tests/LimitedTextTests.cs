@@ -1,0 +1,39 @@
+using SupportLibrary.LimitedText;
+using System;
+using System.Reflection;
+using System.Windows.Forms;
+using Xunit;
+
+namespace Tests
+{
+    public class LimitedTextTests
+    {
+        // What the user typed is taken when the box loses the focus.
+        static void Type(TextBox box, string text)
+        {
+            box.Text = text;
+            typeof(Control).GetMethod("OnLeave", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(box, new object[] { EventArgs.Empty });
+        }
+
+        [Fact]
+        public void Int32BoxOnFormClampsTypedNumbersAndKeepsLastGoodText()
+        {
+            using (Form form = new Form())
+            {
+                TextBox box = new TextBox();
+                form.Controls.Add(box);
+                cInt32LimitedText limited = new cInt32LimitedText(box, 5, 0, 10);
+                Assert.Equal("5", box.Text);
+
+                Type(box, "42");
+                Assert.Equal("10", box.Text);
+                Type(box, "-3");
+                Assert.Equal("0", box.Text);
+                Type(box, "7");
+                Type(box, "abc");
+                Assert.Equal("7", box.Text);
+                Assert.Equal(7, limited.Value);
+            }
+        }
+    }
+}
