@@ -35,5 +35,19 @@ namespace Tests
                 Assert.Equal(7, limited.Value);
             }
         }
+
+        [Fact]
+        public void Hex64BoxReadsBackItsOwnPrefix()
+        {
+            TextBox box = new TextBox();
+            cHex64LimitedText limited = new cHex64LimitedText(box, 0xABC, null, null, 16, null);
+            limited.PreHex = "$";
+            Assert.Equal("$ABC", box.Text);
+            Assert.Equal(0xABCUL, limited.Value);
+            Assert.Equal(3U, limited.NumberOfNibbles);
+
+            Type(box, "zz");
+            Assert.Equal("$ABC", box.Text);
+        }
     }
 }

@@ -95,8 +95,8 @@ namespace SupportLibrary.Bitmap
                 while (curStart < end)
                 {
                     // Position comes from the byte offset: column from offset within a stride, row
-                    // from offset divided by stride. Padding bytes at a row's end map to x at or
-                    // past width, outside any clip inside the image.
+                    // from offset divided by stride. After the last pixel of a row the step goes to
+                    // the next row's start, over the padding bytes.
                     currentX = ((int)(curStart - scan0)) % data.Stride / bppModifier;
                     currentY = ((int)(curStart - scan0)) / data.Stride;
                     if (replace_clip.Contains(currentX, currentY) == true)
@@ -118,7 +118,7 @@ namespace SupportLibrary.Bitmap
                             }
                         }
                     }
-                    curStart += bppModifier;
+                    curStart = (currentX + 1 < data.Width) ? curStart + bppModifier : scan0 + (currentY + 1) * data.Stride;
                 }
             }
             // Must run even when nothing matched, or later use of the bitmap fails while it stays
@@ -184,7 +184,7 @@ namespace SupportLibrary.Bitmap
                             }
                         }
                     }
-                    curStart += bppModifier;
+                    curStart = (currentX + 1 < data.Width) ? curStart + bppModifier : scan0 + (currentY + 1) * data.Stride;
                 }
             }
             bitmap.UnlockBits(data);
@@ -245,7 +245,7 @@ namespace SupportLibrary.Bitmap
                             }
                         }
                     }
-                    curStart += bppModifier;
+                    curStart = (currentX + 1 < data.Width) ? curStart + bppModifier : scan0 + (currentY + 1) * data.Stride;
                 }
             }
             bitmap.UnlockBits(data);
@@ -303,7 +303,7 @@ namespace SupportLibrary.Bitmap
                             }
                         }
                     }
-                    curStart += bppModifier;
+                    curStart = (currentX + 1 < data.Width) ? curStart + bppModifier : scan0 + (currentY + 1) * data.Stride;
                 }
             }
             bitmap.UnlockBits(data);
@@ -361,7 +361,7 @@ namespace SupportLibrary.Bitmap
                             }
                         }
                     }
-                    curStart += bppModifier;
+                    curStart = (currentX + 1 < data.Width) ? curStart + bppModifier : scan0 + (currentY + 1) * data.Stride;
                 }
             }
             bitmap.UnlockBits(data);

@@ -51,8 +51,7 @@ namespace SupportLibrary.Crypto
         /// <summary>
         /// Fills data_block with the 64-byte chunk that starts at input_data_offset, or signals
         /// that the chunk can be read straight from input_data. Returns false when data_block is
-        /// null or shorter than 64 bytes, or when input_data is null or shorter than 64 bytes.
-        /// Because of the last check, inputs of 1 to 63 bytes are never hashed. eob is set true
+        /// null or shorter than 64 bytes, or when input_data is null or empty. eob is set true
         /// only when the block just prepared carries the message length, which makes it the last
         /// one.
         /// </summary>
@@ -77,7 +76,7 @@ namespace SupportLibrary.Crypto
                     }
                     else
                     {
-                        if (input_data.Length < BYTE_BLOCK_SIZE)
+                        if (input_data.Length == 0)
                         {
                             return false;
                         }

@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using System.Security.Cryptography;
 
 namespace SupportLibrary.Crypto
@@ -36,7 +38,80 @@ namespace SupportLibrary.Crypto
         /// <param name="padding_value">Assert this is the right padding to apply</param>
         public cSimpleRSA(string pem_key, byte padding_value = cSimpleRSA.PADDING_VALUE_DEFAULT)
         {
+            ReadPemKey(pem_key, out m_public_key, out m_private_key, out m_rsa_modulus);
             m_padding_value = padding_value;
+        }
+
+        /// <summary>
+        /// Reads a PEM key: "RSA PRIVATE KEY" (PKCS#1: version, modulus, public and private
+        /// exponent, ...) or "PUBLIC KEY" (X.509: algorithm, then a bit string holding the PKCS#1
+        /// modulus and public exponent). A public key leaves private_key null.
+        /// </summary>
+        internal static void ReadPemKey(string pem_key, out cBigUInteger public_key, out cBigUInteger private_key, out cBigUInteger rsa_modulus)
+        {
+            string base64 = "";
+            foreach (string line in pem_key.Split(new char[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                if (line.StartsWith("-----") == false)
+                {
+                    base64 += line.Trim();
+                }
+            }
+            byte[] der = Convert.FromBase64String(base64);
+
+            int offset = 0;
+            int length;
+            ReadDerHeader(der, ref offset, out length);
+            if (pem_key.Contains("BEGIN PUBLIC KEY"))
+            {
+                // skip the algorithm identifier, then enter the bit string after its unused-bits byte
+                ReadDerHeader(der, ref offset, out length);
+                offset += length;
+                ReadDerHeader(der, ref offset, out length);
+                offset++;
+                ReadDerHeader(der, ref offset, out length);
+            }
+
+            List<byte[]> integers = new List<byte[]>();
+            while (offset < der.Length && ReadDerHeader(der, ref offset, out length) == 0x02)
+            {
+                // DER puts a 0x00 in front of a positive integer whose top bit is set
+                int start = offset;
+                while (length > 1 && der[start] == 0x00)
+                {
+                    start++;
+                    length--;
+                }
+                byte[] integer = new byte[length];
+                Array.Copy(der, start, integer, 0, length);
+                integers.Add(integer);
+                offset = start + length;
+            }
+
+            int first = (integers.Count == 2) ? 0 : 1;
+            rsa_modulus = new cBigUInteger(integers[first], true);
+            public_key = new cBigUInteger(integers[first + 1], true);
+            private_key = (first == 1) ? new cBigUInteger(integers[first + 2], true) : null;
+        }
+
+        /// <summary>
+        /// Returns the tag of the DER element at offset and its content length, and moves offset
+        /// to the content.
+        /// </summary>
+        private static int ReadDerHeader(byte[] der, ref int offset, out int length)
+        {
+            int tag = der[offset++];
+            length = der[offset++];
+            if (length > 0x7F)
+            {
+                int num_length_bytes = length & 0x7F;
+                length = 0;
+                for (int i = 0; i < num_length_bytes; i++)
+                {
+                    length = (length << 8) | der[offset++];
+                }
+            }
+            return tag;
         }
 
         /// <summary>

@@ -13,6 +13,7 @@ namespace SupportLibrary.CryptoRSA
 
 		public cSimpleRSA(string pem_key, byte padding_value = 0)
 		{
+			SupportLibrary.Crypto.cSimpleRSA.ReadPemKey(pem_key, out this.m_public_key, out this.m_private_key, out this.m_rsa_modulus);
 			this.m_padding_value = padding_value;
 		}
 

@@ -69,11 +69,9 @@ namespace SupportLibrary.File
                 success = true;
             }
 
-            // This uses folder, which was built before any suffix was added, so the full path
-            // never carries the "(n)" suffix.
             if (!folder_name_only)
             {
-                valid_folder_name = folder;
+                valid_folder_name = path + "\\" + valid_folder_name;
             }
 
             return success;

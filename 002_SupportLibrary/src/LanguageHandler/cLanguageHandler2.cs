@@ -39,7 +39,7 @@ namespace SupportLibrary.LanguageHandler
 
         // The default language. This just supplies a language file name and a help file name. Language files must have the 
         // language name and the help file name in them.
-        public static cLanguage m_default_language = new cLanguage();
+        public static cLanguage m_default_language = new cLanguage() { m_language_name = DEFAULT_LANGUAGE, m_help_file = DEFAULT_LANGUAGE_HELP_FILE };
         /// <summary>
         /// Filled only by LoadLanguages, which clears it first; holds just files that had a
         /// language name and a help file item.
@@ -215,10 +215,8 @@ namespace SupportLibrary.LanguageHandler
                 }
 
                 // Handle DataGridView
-                if (c.GetType().IsSubclassOf(typeof(DataGridView)))
+                if (c is DataGridView)
                 {
-                    // IsSubclassOf excludes DataGridView itself; only derived grid classes reach
-                    // this branch.
                     DataGridView dgv = (DataGridView)c;
 
                     // Replace all columns.

@@ -214,7 +214,11 @@ namespace SupportLibrary.LimitedText
 		private string GetHexKeyString(string text)
 		{
 			text = text.ToUpperInvariant();
-			if (text.StartsWith("0X"))
+			if (this.m_pre_hex_text.Length > 0 && text.StartsWith(this.m_pre_hex_text.ToUpperInvariant()))
+			{
+				text = text.Substring(this.m_pre_hex_text.Length);
+			}
+			else if (text.StartsWith("0X"))
 			{
 				text = text.Substring(2);
 			}
