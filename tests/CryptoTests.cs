@@ -60,5 +60,24 @@ namespace Tests
             Assert.Equal(cipher, cipher2);
             Assert.Equal(message, plain2.Take(message.Length));
         }
+    
+        [Fact]
+        public void RsaSignaturesVerifyOnlyForTheSignedData()
+        {
+            byte[] data = Encoding.ASCII.GetBytes("signed firmware");
+            byte[] other = Encoding.ASCII.GetBytes("other firmware");
+            SupportLibrary.Crypto.cSimpleRSA private_key = new SupportLibrary.Crypto.cSimpleRSA(File.ReadAllText("data/rsa_private.pem"));
+            SupportLibrary.Crypto.cSimpleRSA public_key = new SupportLibrary.Crypto.cSimpleRSA(File.ReadAllText("data/rsa_public.pem"));
+            SupportLibrary.CryptoRSA.cSimpleRSA private_key2 = new SupportLibrary.CryptoRSA.cSimpleRSA(File.ReadAllText("data/rsa_private.pem"));
+            SupportLibrary.CryptoRSA.cSimpleRSA public_key2 = new SupportLibrary.CryptoRSA.cSimpleRSA(File.ReadAllText("data/rsa_public.pem"));
+
+            byte[] signature = private_key.Sign(data);
+            Assert.Equal(signature, private_key2.Sign(data));
+            Assert.True(public_key.Verify(data, signature));
+            Assert.False(public_key.Verify(other, signature));
+            Assert.True(public_key2.Verify(data, signature));
+            Assert.False(public_key2.Verify(other, signature));
+            Assert.False(public_key.Verify(data, new byte[0]));
+        }
     }
 }
