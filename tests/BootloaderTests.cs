@@ -15,6 +15,21 @@ namespace Tests
     [Collection("Probit devices")]
     public class BootloaderTests : IDisposable
     {
+        // An AT91 that calls twice and then stays silent, so the link reports a read timeout.
+        class cSilentAT91 : cDeviceStandIn
+        {
+            Timer m_call;
+
+            protected override void OnConnect()
+            {
+                m_call = new Timer(state => Answer("Bootloader is waiting\r\nBootloader is waiting\r\n"), null, 100, Timeout.Infinite);
+            }
+
+            protected override void OnReceive(byte[] data)
+            {
+            }
+        }
+
         const int PAGE_SIZE = 256;
         const int MAX_NUM_PAGES = 16;
 
@@ -335,6 +350,7 @@ namespace Tests
             thread.Start();
             while (bootloader.IsActive() == false)
             {
+                Thread.Yield();
             }
             bootloader.TryAbortDownload();
             thread.Join();
@@ -342,6 +358,19 @@ namespace Tests
             Assert.Equal(0, bootloader.m_download_result);
             Assert.Contains("Update aborted.", bootloader.m_logdata);
             Assert.Null(device.GetDownload(0));
+        }
+    
+        [Fact]
+        public void At91FailsWhenTheBootloaderFallsSilent()
+        {
+            Attach(new cSilentAT91(), "COM54");
+            WriteFirmware("at91_silent.bin", 300);
+            cBootloaderAT91 bootloader = new cBootloaderAT91(new List<string> { "at91_silent.bin" }, null, new List<int> { 0 }, PAGE_SIZE, MAX_NUM_PAGES, null);
+            bootloader.SetConnectionParameters(Connection("COM54"), "");
+            bootloader.MainThread();
+
+            Assert.Equal(-1, bootloader.m_download_result);
+            Assert.Contains("Update failed.", bootloader.m_logdata);
         }
     }
 }

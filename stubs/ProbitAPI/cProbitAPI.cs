@@ -90,12 +90,12 @@ namespace ProbitAPI
             {
                 return false;
             }
+            FlushQueues();
             cDeviceStandIn device = cDeviceStandIn.Find(connection.m_device_comport_name);
             if (device == null || device.Connect(this, baudrate, parity) == false)
             {
                 return false;
             }
-            FlushQueues();
             m_device = device;
             m_receive_callback = receive_callback;
             m_answer_pending = false;
