@@ -1,4 +1,5 @@
 using SupportLibrary.Bitmap;
+using System;
 using System.Drawing;
 using System.Drawing.Imaging;
 using Xunit;
@@ -38,6 +39,30 @@ namespace Tests
                 Assert.Equal(Color.FromArgb(0, 255, 0).ToArgb(), bitmap.GetPixel(0, 1).ToArgb());
                 Assert.Equal(Color.FromArgb(0, 0, 0).ToArgb(), bitmap.GetPixel(1, 1).ToArgb());
                 Assert.Equal(Color.FromArgb(0, 0, 0).ToArgb(), bitmap.GetPixel(0, 0).ToArgb());
+            }
+        }
+    
+        // Pure red matches red's hue and saturation; the new colour takes the brightness that
+        // each mode reads from the pixel: its brightness (0.5), its red (1), green (0) or blue (0).
+        [Fact]
+        public void HueSaturationModesKeepThePixelsBrightness()
+        {
+            var expected = new[]
+            {
+                Tuple.Create(cBitmap.eFindColorMode.HUE_SAT_MATCH, Color.FromArgb(0, 0, 127)),
+                Tuple.Create(cBitmap.eFindColorMode.HUE_SAT_MATCH_R_BRIGHTNESS, Color.FromArgb(0, 0, 255)),
+                Tuple.Create(cBitmap.eFindColorMode.HUE_SAT_MATCH_G_BRIGHTNESS, Color.FromArgb(0, 0, 0)),
+                Tuple.Create(cBitmap.eFindColorMode.HUE_SAT_MATCH_B_BRIGHTNESS, Color.FromArgb(0, 0, 0)),
+            };
+            foreach (var mode in expected)
+            {
+                using (Bitmap bitmap = Filled(2, 1, PixelFormat.Format32bppArgb, Color.FromArgb(255, 0, 0)))
+                {
+                    bitmap.SetPixel(1, 0, Color.FromArgb(0, 255, 0));
+                    cBitmap.ReplaceColor(bitmap, mode.Item1, Color.FromArgb(255, 0, 0), Color.FromArgb(0, 0, 255), new Rectangle(0, 0, 2, 1));
+                    Assert.Equal(mode.Item2.ToArgb(), bitmap.GetPixel(0, 0).ToArgb());
+                    Assert.Equal(Color.FromArgb(0, 255, 0).ToArgb(), bitmap.GetPixel(1, 0).ToArgb());
+                }
             }
         }
     }
