@@ -117,13 +117,19 @@ namespace ProbitAPI
         /// </summary>
         private static bool IsFrame(byte[] frame, byte marker_0, byte marker_1)
         {
+            int sum = Sum(frame);
+            return frame[0] == marker_0 && frame[1] == marker_1 && frame[2] == (sum & 0xFF) && frame[3] == ((sum >> 8) & 0xFF)
+                && BitConverter.ToInt32(frame, 6) == BitConverter.ToInt32(frame, frame.Length - 4);
+        }
+
+        private static int Sum(byte[] frame)
+        {
             int sum = frame[0] + frame[1];
             for (int i = 4; i < frame.Length; i++)
             {
                 sum += frame[i];
             }
-            return frame[0] == marker_0 && frame[1] == marker_1 && frame[2] == (sum & 0xFF) && frame[3] == ((sum >> 8) & 0xFF)
-                && BitConverter.ToInt32(frame, 6) == BitConverter.ToInt32(frame, frame.Length - 4);
+            return sum;
         }
 
         private void OnPageCountFrame(byte[] frame)
@@ -150,11 +156,7 @@ namespace ProbitAPI
             frame[4] = 8;
             BitConverter.GetBytes(page).CopyTo(frame, 6);
             BitConverter.GetBytes(page).CopyTo(frame, 10);
-            int sum = frame[0] + frame[1];
-            for (int i = 4; i < 14; i++)
-            {
-                sum += frame[i];
-            }
+            int sum = Sum(frame);
             frame[2] = (byte)(sum & 0xFF);
             frame[3] = (byte)((sum >> 8) & 0xFF);
             Answer(frame);
