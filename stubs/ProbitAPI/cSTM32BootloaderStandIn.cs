@@ -160,13 +160,13 @@ namespace ProbitAPI
                     }
                 case 0x11:
                     {
-                        Expect(5, OnReadAddress);
+                        Expect(5, frame_address => OnAddress(frame_address, 2, OnReadLength));
                         Answer(ACK);
                         break;
                     }
                 case 0x31:
                     {
-                        Expect(5, OnWriteAddress);
+                        Expect(5, frame_address => OnAddress(frame_address, 1, OnWriteLength));
                         Answer(ACK);
                         break;
                     }
@@ -225,14 +225,17 @@ namespace ProbitAPI
             return offset;
         }
 
-        private void OnReadAddress(byte[] frame)
+        /// <summary>
+        /// The address frame of READMEMORY and WRITEMEMORY: four address bytes and their XOR.
+        /// </summary>
+        private void OnAddress(byte[] frame, int next_length, Action<byte[]> next_handler)
         {
             if (TakeAddress(frame, 0) == false)
             {
                 Nack();
                 return;
             }
-            Expect(2, OnReadLength);
+            Expect(next_length, next_handler);
             Answer(ACK);
         }
 
@@ -261,17 +264,6 @@ namespace ProbitAPI
             {
                 Nack();
             }
-        }
-
-        private void OnWriteAddress(byte[] frame)
-        {
-            if (TakeAddress(frame, 0) == false)
-            {
-                Nack();
-                return;
-            }
-            Expect(1, OnWriteLength);
-            Answer(ACK);
         }
 
         private void OnWriteLength(byte[] frame)
