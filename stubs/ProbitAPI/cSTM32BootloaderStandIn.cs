@@ -17,6 +17,19 @@ namespace ProbitAPI
         const byte PROTOCOL_VERSION = 0x31;
         const uint FLASH_BASE_ADDRESS = 0x08000000;
 
+        private enum eState
+        {
+            COMMAND,
+            READ_ADDRESS,
+            READ_LENGTH,
+            WRITE_ADDRESS,
+            WRITE_DATA,
+            ERASE,
+            SPECIAL_SUB_COMMAND,
+            SPECIAL_ADDRESS,
+            SPECIAL_DATA
+        }
+
         private ushort m_product_id;
         private bool m_extended_erase;
         private byte[] m_flash;
@@ -24,9 +37,9 @@ namespace ProbitAPI
         private byte m_bootloader_id = 0x90;
 
         private bool m_synchronised = false;
+        private eState m_state = eState.COMMAND;
         private List<byte> m_frame = new List<byte>();
         private int m_frame_length;
-        private Action<byte[]> m_frame_handler;
         private uint m_address;
 
         /// <summary>
@@ -71,16 +84,16 @@ namespace ProbitAPI
             ExpectCommand();
         }
 
-        private void Expect(int length, Action<byte[]> handler)
+        private void Expect(eState state, int length)
         {
             m_frame.Clear();
+            m_state = state;
             m_frame_length = length;
-            m_frame_handler = handler;
         }
 
         private void ExpectCommand()
         {
-            Expect(2, OnCommand);
+            Expect(eState.COMMAND, 2);
         }
 
         protected override void OnReceive(byte[] data)
@@ -104,8 +117,81 @@ namespace ProbitAPI
                 {
                     byte[] frame = m_frame.ToArray();
                     m_frame.Clear();
-                    m_frame_handler(frame);
+                    OnFrame(frame);
                 }
+            }
+        }
+
+        /// <summary>
+        /// A whole frame of the state. The data frames of WRITEMEMORY and of the EXTENDED_SPECIAL
+        /// write start with their length: they are taken up to it first, then kept and taken to
+        /// their end, their XOR covering the length bytes too.
+        /// </summary>
+        private void OnFrame(byte[] frame)
+        {
+            switch (m_state)
+            {
+                case eState.COMMAND:
+                    {
+                        OnCommand(frame);
+                        break;
+                    }
+                case eState.READ_ADDRESS:
+                    {
+                        OnAddress(frame, eState.READ_LENGTH, 2);
+                        break;
+                    }
+                case eState.READ_LENGTH:
+                    {
+                        OnReadLength(frame);
+                        break;
+                    }
+                case eState.WRITE_ADDRESS:
+                    {
+                        OnAddress(frame, eState.WRITE_DATA, 1);
+                        break;
+                    }
+                case eState.WRITE_DATA:
+                    {
+                        if (frame.Length == 1)
+                        {
+                            m_frame.AddRange(frame);
+                            m_frame_length = frame[0] + 3;
+                        }
+                        else
+                        {
+                            WriteFlash(frame, 1, frame[0] + 1);
+                        }
+                        break;
+                    }
+                case eState.ERASE:
+                    {
+                        OnErase(frame);
+                        break;
+                    }
+                case eState.SPECIAL_SUB_COMMAND:
+                    {
+                        OnSpecialSubCommand(frame);
+                        break;
+                    }
+                case eState.SPECIAL_ADDRESS:
+                    {
+                        OnSpecialAddress(frame);
+                        break;
+                    }
+                case eState.SPECIAL_DATA:
+                    {
+                        if (frame.Length == 2)
+                        {
+                            m_frame.AddRange(frame);
+                            m_frame_length = ((frame[0] << 8) | frame[1]) + 3;
+                        }
+                        else if (WriteFlash(frame, 2, frame.Length - 3) == true)
+                        {
+                            Answer(ACK);
+                        }
+                        break;
+                    }
             }
         }
 
@@ -160,13 +246,13 @@ namespace ProbitAPI
                     }
                 case 0x11:
                     {
-                        Expect(5, frame_address => OnAddress(frame_address, 2, OnReadLength));
+                        Expect(eState.READ_ADDRESS, 5);
                         Answer(ACK);
                         break;
                     }
                 case 0x31:
                     {
-                        Expect(5, frame_address => OnAddress(frame_address, 1, OnWriteLength));
+                        Expect(eState.WRITE_ADDRESS, 5);
                         Answer(ACK);
                         break;
                     }
@@ -178,13 +264,13 @@ namespace ProbitAPI
                             Nack();
                             break;
                         }
-                        Expect(frame[0] == 0x43 ? 2 : 3, OnErase);
+                        Expect(eState.ERASE, frame[0] == 0x43 ? 2 : 3);
                         Answer(ACK);
                         break;
                     }
                 case 0x51:
                     {
-                        Expect(2, OnSpecialSubCommand);
+                        Expect(eState.SPECIAL_SUB_COMMAND, 2);
                         Answer(ACK);
                         break;
                     }
@@ -228,14 +314,14 @@ namespace ProbitAPI
         /// <summary>
         /// The address frame of READMEMORY and WRITEMEMORY: four address bytes and their XOR.
         /// </summary>
-        private void OnAddress(byte[] frame, int next_length, Action<byte[]> next_handler)
+        private void OnAddress(byte[] frame, eState next_state, int next_length)
         {
             if (TakeAddress(frame, 0) == false)
             {
                 Nack();
                 return;
             }
-            Expect(next_length, next_handler);
+            Expect(next_state, next_length);
             Answer(ACK);
         }
 
@@ -264,18 +350,6 @@ namespace ProbitAPI
             {
                 Nack();
             }
-        }
-
-        private void OnWriteLength(byte[] frame)
-        {
-            byte length_byte = frame[0];
-            Expect(length_byte + 2, data =>
-            {
-                byte[] whole = new byte[data.Length + 1];
-                whole[0] = length_byte;
-                Array.Copy(data, 0, whole, 1, data.Length);
-                WriteFlash(whole, 1, length_byte + 1);
-            });
         }
 
         /// <summary>
@@ -322,7 +396,7 @@ namespace ProbitAPI
                 Nack();
                 return;
             }
-            Expect(7, OnSpecialAddress);
+            Expect(eState.SPECIAL_ADDRESS, 7);
             Answer(ACK);
         }
 
@@ -333,24 +407,8 @@ namespace ProbitAPI
                 Nack();
                 return;
             }
-            Expect(2, OnSpecialLength);
+            Expect(eState.SPECIAL_DATA, 2);
             Answer(ACK);
-        }
-
-        private void OnSpecialLength(byte[] frame)
-        {
-            int length = (frame[0] << 8) | frame[1];
-            Expect(length + 1, data =>
-            {
-                byte[] whole = new byte[data.Length + 2];
-                whole[0] = frame[0];
-                whole[1] = frame[1];
-                Array.Copy(data, 0, whole, 2, data.Length);
-                if (WriteFlash(whole, 2, length) == true)
-                {
-                    Answer(ACK);
-                }
-            });
         }
     }
 }
