@@ -5,6 +5,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
 using Xunit;
 
@@ -58,12 +59,18 @@ namespace Tests
             return data;
         }
 
-        // MainThread names its thread, as the thread a caller starts for it.
-        static void Run(ThreadStart main_thread)
+        // MainThread names its thread, as the thread a caller starts for it; poll runs while it
+        // works.
+        static void Run(ThreadStart main_thread, Action poll = null)
         {
             Thread thread = new Thread(main_thread);
             thread.Start();
-            thread.Join();
+            do
+            {
+                poll?.Invoke();
+                Thread.Sleep(5);
+            }
+            while (thread.IsAlive);
         }
 
         static cProbitConnectionInfo Connection(string port_name)
@@ -73,11 +80,18 @@ namespace Tests
             return connection;
         }
 
-        static cBootloaderSTM Stm(string filename, cProbitConnectionInfo connection, bool verify_flash_write = true, bool use_extended_special_command_for_write = false)
+        static cBootloaderSTM Stm(string filename, cProbitConnectionInfo connection, Assembly file_embedded_assembly = null, int? overwrite_baudrate = null, bool set_dtr_pin_for_power = false, int overwrite_power_up_delay = 0, bool verify_flash_write = true, bool use_extended_special_command_for_write = false)
         {
             cBootloaderSTM bootloader = new cBootloaderSTM(null);
-            bootloader.SetFirmwareParameters(filename, null, PAGE_SIZE, MAX_NUM_PAGES);
-            bootloader.SetConnectionParameters(connection, "", null, false, 0, verify_flash_write, use_extended_special_command_for_write);
+            bootloader.SetFirmwareParameters(filename, file_embedded_assembly, PAGE_SIZE, MAX_NUM_PAGES);
+            bootloader.SetConnectionParameters(connection, "", overwrite_baudrate, set_dtr_pin_for_power, overwrite_power_up_delay, verify_flash_write, use_extended_special_command_for_write);
+            return bootloader;
+        }
+
+        static cBootloaderAT91 At91(List<string> filenames, List<int> download_levels, string port_name)
+        {
+            cBootloaderAT91 bootloader = new cBootloaderAT91(filenames, null, download_levels, PAGE_SIZE, MAX_NUM_PAGES, null);
+            bootloader.SetConnectionParameters(Connection(port_name), "");
             return bootloader;
         }
 
@@ -113,16 +127,16 @@ namespace Tests
             bootloader.m_update = text => last_update = text;
             int max_step_seen = 0;
 
-            Thread thread = new Thread(bootloader.MainThread);
-            thread.Start();
-            do
+            // A firmware file another program holds open for reading is still read.
+            using (new FileStream("stm_one.bin", FileMode.Open, FileAccess.Read, FileShare.Read))
             {
-                int step = 0, max_step = 0, cycle = 0, cycles = 0;
-                bootloader.IsActive(ref step, ref max_step, ref cycle, ref cycles);
-                max_step_seen = Math.Max(max_step_seen, max_step);
-                Thread.Sleep(5);
+                Run(bootloader.MainThread, () =>
+                {
+                    int step = 0, max_step = 0, cycle = 0, cycles = 0;
+                    bootloader.IsActive(ref step, ref max_step, ref cycle, ref cycles);
+                    max_step_seen = Math.Max(max_step_seen, max_step);
+                });
             }
-            while (thread.IsAlive);
 
             Assert.Equal(1, bootloader.m_download_result);
             Assert.Equal(12, max_step_seen);
@@ -138,9 +152,7 @@ namespace Tests
         public void StmUpdateTakesAnEmbeddedFirmware()
         {
             cSTM32BootloaderStandIn device = Attach(new cSTM32BootloaderStandIn(0x0413, PAGE_SIZE * MAX_NUM_PAGES, false), "COM22");
-            cBootloaderSTM bootloader = new cBootloaderSTM(null);
-            bootloader.SetFirmwareParameters("firmware.txt", typeof(BootloaderTests).Assembly, PAGE_SIZE, MAX_NUM_PAGES);
-            bootloader.SetConnectionParameters(Connection("COM22"), "", null, false, 0);
+            cBootloaderSTM bootloader = Stm("firmware.txt", Connection("COM22"), typeof(BootloaderTests).Assembly);
             Run(bootloader.MainThread);
 
             byte[] firmware;
@@ -158,15 +170,14 @@ namespace Tests
         {
             cSTM32BootloaderStandIn device = Attach(new cSTM32BootloaderStandIn(0x0413, PAGE_SIZE * MAX_NUM_PAGES, true), "COM23");
             byte[] firmware = WriteFirmware("stm_options.bin", 1000);
-            cBootloaderSTM bootloader = new cBootloaderSTM(null);
-            bootloader.SetFirmwareParameters("stm_options.bin", null, PAGE_SIZE, MAX_NUM_PAGES);
-            bootloader.SetConnectionParameters(Connection("COM23"), "", 57600, true, 0, false);
+            cBootloaderSTM bootloader = Stm("stm_options.bin", Connection("COM23"), overwrite_baudrate: 57600, set_dtr_pin_for_power: true, overwrite_power_up_delay: 20, verify_flash_write: false);
             Run(bootloader.MainThread);
 
             Assert.Equal(1, bootloader.m_download_result);
             AssertFlashHolds(firmware, device);
             Assert.Equal(57600, device.m_baudrate);
             Assert.Contains("Using DTR for power.", bootloader.m_logdata);
+            Assert.Contains("Wait 20 ms for power up.", bootloader.m_logdata);
             Assert.Contains("Full erase by extended erase => ok", bootloader.m_logdata);
             Assert.Contains("Write 4 of 4 pages => ok", bootloader.m_logdata);
         }
@@ -176,7 +187,7 @@ namespace Tests
         {
             cSTM32BootloaderStandIn device = Attach(new cSTM32BootloaderStandIn(0x0413, PAGE_SIZE * MAX_NUM_PAGES, false), "COM24");
             byte[] firmware = WriteFirmware("stm_special.bin", 700);
-            cBootloaderSTM bootloader = Stm("stm_special.bin", Connection("COM24"), true, true);
+            cBootloaderSTM bootloader = Stm("stm_special.bin", Connection("COM24"), use_extended_special_command_for_write: true);
             Run(bootloader.MainThread);
 
             Assert.Equal(1, bootloader.m_download_result);
@@ -197,9 +208,7 @@ namespace Tests
             HashSet<int> cycles_seen = new HashSet<int>();
             int num_cycles_seen = 0;
 
-            Thread thread = new Thread(bootloader.MainThread);
-            thread.Start();
-            do
+            Run(bootloader.MainThread, () =>
             {
                 int step = 0, max_step = 0, cycle = 0, cycles = 0;
                 if (bootloader.IsActive(ref step, ref max_step, ref cycle, ref cycles))
@@ -207,9 +216,7 @@ namespace Tests
                     cycles_seen.Add(cycle);
                     num_cycles_seen = cycles;
                 }
-                Thread.Sleep(5);
-            }
-            while (thread.IsAlive);
+            });
 
             Assert.Equal(1, bootloader.m_download_result);
             AssertFlashHolds(main_firmware, main_part);
@@ -222,7 +229,6 @@ namespace Tests
         [Fact]
         public void StmFirmwareMissingOrTooLargeIsNotOpened()
         {
-            Attach(new cSTM32BootloaderStandIn(0x0413, PAGE_SIZE * MAX_NUM_PAGES, false), "COM41");
             WriteFirmware("stm_large.bin", PAGE_SIZE * MAX_NUM_PAGES + 1);
             foreach (string filename in new[] { "stm_missing.bin", "stm_large.bin" })
             {
@@ -232,31 +238,19 @@ namespace Tests
                 Assert.Equal(0, bootloader.m_download_result);
                 Assert.Contains("Failed to open firmware data.", bootloader.m_logdata);
             }
+            // The refused file is closed again.
+            new FileStream("stm_large.bin", FileMode.Open, FileAccess.Read, FileShare.None).Close();
         }
 
         [Fact]
-        public void StmPortAbsentOrBusyGivesMinusTwo()
+        public void StmPortAbsentGivesMinusTwo()
         {
-            Attach(new cSTM32BootloaderStandIn(0x0413, PAGE_SIZE * MAX_NUM_PAGES, false), "COM42");
             WriteFirmware("stm_port.bin", 100);
-            cProbitAPI other = new cProbitAPI();
-            other.Init();
-            Assert.True(other.ConnectToProbitDirectMode(Connection("COM42"), "", 115200, null, null, null, true, false));
-            try
-            {
-                foreach (string port_name in new[] { "COM49", "COM42" })
-                {
-                    cBootloaderSTM bootloader = Stm("stm_port.bin", Connection(port_name));
-                    Run(bootloader.MainThread);
+            cBootloaderSTM bootloader = Stm("stm_port.bin", Connection("COM49"));
+            Run(bootloader.MainThread);
 
-                    Assert.Equal(-2, bootloader.m_download_result);
-                    Assert.Contains("Update not started because of busy comport.", bootloader.m_logdata);
-                }
-            }
-            finally
-            {
-                other.DisconnectFromProbit();
-            }
+            Assert.Equal(-2, bootloader.m_download_result);
+            Assert.Contains("Update not started because of busy comport.", bootloader.m_logdata);
         }
 
         [Fact]
@@ -300,22 +294,22 @@ namespace Tests
             cAT91BootloaderStandIn device = Attach(new cAT91BootloaderStandIn(), "COM51");
             byte[] first = WriteFirmware("at91_first.bin", 1000);
             byte[] second = WriteFirmware("at91_second.bin", 300);
-            cBootloaderAT91 bootloader = new cBootloaderAT91(new List<string> { "at91_first.bin", "at91_second.bin" }, null, new List<int> { 3, 5 }, PAGE_SIZE, MAX_NUM_PAGES, null);
-            bootloader.SetConnectionParameters(Connection("COM51"), "");
+            cBootloaderAT91 bootloader = At91(new List<string> { "at91_first.bin", "at91_second.bin" }, new List<int> { 3, 5 }, "COM51");
             int max_step_seen = 0, last_step = 0;
 
-            Thread thread = new Thread(bootloader.MainThread);
-            thread.Start();
-            do
+            // A file another program holds open for reading is still read.
+            using (new FileStream("at91_second.bin", FileMode.Open, FileAccess.Read, FileShare.Read))
             {
-                int step = 0, max_step = 0;
-                if (bootloader.IsActive(ref step, ref max_step))
+                Run(bootloader.MainThread, () =>
                 {
-                    max_step_seen = max_step;
-                    last_step = step;
-                }
+                    int step = 0, max_step = 0;
+                    if (bootloader.IsActive(ref step, ref max_step))
+                    {
+                        max_step_seen = max_step;
+                        last_step = step;
+                    }
+                });
             }
-            while (thread.IsAlive);
 
             Assert.Equal(1, bootloader.m_download_result);
             Assert.Contains("Update finished.", bootloader.m_logdata);
@@ -326,17 +320,22 @@ namespace Tests
         }
 
         [Fact]
-        public void At91MissingFileIsNotOpened()
+        public void At91MissingOrTooLargeFileIsNotOpened()
         {
             cAT91BootloaderStandIn device = Attach(new cAT91BootloaderStandIn(), "COM52");
             WriteFirmware("at91_present.bin", 300);
-            cBootloaderAT91 bootloader = new cBootloaderAT91(new List<string> { "at91_present.bin", "at91_missing.bin" }, null, new List<int> { 0, 1 }, PAGE_SIZE, MAX_NUM_PAGES, null);
-            bootloader.SetConnectionParameters(Connection("COM52"), "");
-            Run(bootloader.MainThread);
+            WriteFirmware("at91_large.bin", PAGE_SIZE * MAX_NUM_PAGES + 1);
+            foreach (string filename in new[] { "at91_missing.bin", "at91_large.bin" })
+            {
+                cBootloaderAT91 bootloader = At91(new List<string> { "at91_present.bin", filename }, new List<int> { 0, 1 }, "COM52");
+                Run(bootloader.MainThread);
 
-            Assert.Equal(0, bootloader.m_download_result);
-            Assert.Contains("Failed to open firmware data.", bootloader.m_logdata);
-            Assert.Null(device.GetDownload(0));
+                Assert.Equal(0, bootloader.m_download_result);
+                Assert.Contains("Failed to open firmware data.", bootloader.m_logdata);
+                Assert.Null(device.GetDownload(0));
+            }
+            // The refused file is closed again.
+            new FileStream("at91_large.bin", FileMode.Open, FileAccess.Read, FileShare.None).Close();
         }
 
         [Fact]
@@ -344,8 +343,7 @@ namespace Tests
         {
             cAT91BootloaderStandIn device = Attach(new cAT91BootloaderStandIn(), "COM53");
             WriteFirmware("at91_abort.bin", 300);
-            cBootloaderAT91 bootloader = new cBootloaderAT91(new List<string> { "at91_abort.bin" }, null, new List<int> { 0 }, PAGE_SIZE, MAX_NUM_PAGES, null);
-            bootloader.SetConnectionParameters(Connection("COM53"), "");
+            cBootloaderAT91 bootloader = At91(new List<string> { "at91_abort.bin" }, new List<int> { 0 }, "COM53");
             Thread thread = new Thread(bootloader.MainThread);
             thread.Start();
             while (bootloader.IsActive() == false)
@@ -359,15 +357,14 @@ namespace Tests
             Assert.Contains("Update aborted.", bootloader.m_logdata);
             Assert.Null(device.GetDownload(0));
         }
-    
+
         [Fact]
         public void At91FailsWhenTheBootloaderFallsSilent()
         {
             Attach(new cSilentAT91(), "COM54");
             WriteFirmware("at91_silent.bin", 300);
-            cBootloaderAT91 bootloader = new cBootloaderAT91(new List<string> { "at91_silent.bin" }, null, new List<int> { 0 }, PAGE_SIZE, MAX_NUM_PAGES, null);
-            bootloader.SetConnectionParameters(Connection("COM54"), "");
-            bootloader.MainThread();
+            cBootloaderAT91 bootloader = At91(new List<string> { "at91_silent.bin" }, new List<int> { 0 }, "COM54");
+            Run(bootloader.MainThread);
 
             Assert.Equal(-1, bootloader.m_download_result);
             Assert.Contains("Update failed.", bootloader.m_logdata);

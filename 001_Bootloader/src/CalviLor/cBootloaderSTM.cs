@@ -1577,7 +1577,7 @@ namespace Bootloader.CalviLor
                     // try file on disk
                     try
                     {
-                        f = new FileStream(file_to_open, FileMode.Open);
+                        f = new FileStream(file_to_open, FileMode.Open, FileAccess.Read);
                         bResult = f != null;
                     }
                     catch
@@ -1629,6 +1629,7 @@ namespace Bootloader.CalviLor
                             return true;
                         }
                     }
+                    f.Close();
                 }
             }
             return false;

@@ -671,7 +671,7 @@ namespace Bootloader.QuavaRia
                     {
                         try
                         {
-                            read_stream = new FileStream(m_filenames[i], FileMode.Open);
+                            read_stream = new FileStream(m_filenames[i], FileMode.Open, FileAccess.Read);
                             file_exists = (read_stream != null);
                         }
                         catch
@@ -722,6 +722,7 @@ namespace Bootloader.QuavaRia
                         }
                         else
                         {
+                            read_stream.Close();
                             return false;
                         }
                     }
