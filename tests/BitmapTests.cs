@@ -41,7 +41,7 @@ namespace Tests
                 Assert.Equal(Color.FromArgb(0, 0, 0).ToArgb(), bitmap.GetPixel(0, 0).ToArgb());
             }
         }
-    
+
         // Pure red matches red's hue and saturation; the new colour takes the brightness that
         // each mode reads from the pixel: its brightness (0.5), its red (1), green (0) or blue (0).
         [Fact]

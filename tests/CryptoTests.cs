@@ -60,7 +60,7 @@ namespace Tests
             Assert.Equal(cipher, cipher2);
             Assert.Equal(message, plain2.Take(message.Length));
         }
-    
+
         [Fact]
         public void RsaSignaturesVerifyOnlyForTheSignedData()
         {

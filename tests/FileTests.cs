@@ -7,8 +7,8 @@ namespace Tests
 {
     public class FileTests
     {
-        // cFile joins with a backslash; a relative folder keeps the test in the working folder on
-        // any system.
+        // cFile joins with a backslash; these expectations hold only where `\` is no path separator
+        // (Linux), and a relative folder keeps the tests in the working folder.
         [Fact]
         public void ValidFoldernameOfAnExistingFolderCarriesTheSuffix()
         {
@@ -27,7 +27,7 @@ namespace Tests
                 Directory.Delete(existing);
             }
         }
-    
+
         [Fact]
         public void FreeFileNamesNormalisedNamesAndFileLists()
         {

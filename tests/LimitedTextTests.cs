@@ -49,5 +49,19 @@ namespace Tests
             Type(box, "zz");
             Assert.Equal("$ABC", box.Text);
         }
+
+        [Fact]
+        public void DoubleBoxClampsAndRoundsAndUsesItsFailedText()
+        {
+            TextBox box = new TextBox();
+            cDoubleLimitedText limited = new cDoubleLimitedText(box, "3.456", "0", 0.0, 10.0, 1);
+            Assert.Equal(3.5.ToString(), box.Text);
+            limited.Text = "12.34";
+            Assert.Equal("10", box.Text);
+            limited.Text = "abc";
+            Assert.Equal("0", box.Text);
+            limited.Value = 2.25;
+            Assert.Equal(2.2, limited.Value);
+        }
     }
 }

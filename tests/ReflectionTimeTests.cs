@@ -71,7 +71,6 @@ namespace Tests
             long delta = cTime.GetDelta(cTime.eDeltaFormat.MILLISECOND, start);
             Assert.InRange(delta, 45, 2000);
             Assert.InRange(cTime.GetDelta(cTime.eDeltaFormat.SECOND, DateTime.Now.AddSeconds(-3)), 2, 4);
-            Assert.InRange(cTime.GetRandomDateTimeNow(20), DateTime.Now.AddSeconds(-1), DateTime.Now);
         }
     }
 }

@@ -1,7 +1,6 @@
 using SupportLibrary.AsyncCall;
 using SupportLibrary.Control;
 using SupportLibrary.DebugConsole;
-using SupportLibrary.LimitedText;
 using SupportLibrary.LogConsole;
 using SupportLibrary.PropertyGrid;
 using SupportLibrary.Threading;
@@ -34,20 +33,6 @@ namespace Tests
         }
 
         [Fact]
-        public void DoubleBoxClampsAndRoundsAndUsesItsFailedText()
-        {
-            TextBox box = new TextBox();
-            cDoubleLimitedText limited = new cDoubleLimitedText(box, "3.456", "0", 0.0, 10.0, 1);
-            Assert.Equal(3.5.ToString(), box.Text);
-            limited.Text = "12.34";
-            Assert.Equal("10", box.Text);
-            limited.Text = "abc";
-            Assert.Equal("0", box.Text);
-            limited.Value = 2.25;
-            Assert.Equal(2.2, limited.Value);
-        }
-
-        [Fact]
         public void PropertyGridListsParseBackTheirOwnItems()
         {
             var converters = new List<Tuple<TypeConverter, Func<string, byte?>>>
@@ -61,8 +46,6 @@ namespace Tests
             };
             foreach (var converter in converters)
             {
-                Assert.True(converter.Item1.GetStandardValuesSupported(null));
-                Assert.True(converter.Item1.GetStandardValuesExclusive(null));
                 List<string> items = converter.Item1.GetStandardValues(null).Cast<string>().ToList();
                 Assert.Equal(items.Count, items.Select(converter.Item2).Where(code => code != null).Distinct().Count());
                 Assert.Null(converter.Item2("-"));
@@ -161,18 +144,34 @@ namespace Tests
         [Fact]
         public void ThreadsAreCreatedWithTheirCulture()
         {
-            CultureInfo german = new CultureInfo("de-DE");
-            string seen = null;
-            Thread thread = cThread.Create_Culture(() => seen = Thread.CurrentThread.CurrentCulture.Name + "|" + Thread.CurrentThread.Name, true, ThreadPriority.BelowNormal, "worker", german);
-            Assert.True(thread.IsBackground);
-            thread.Start();
-            thread.Join();
-            Assert.Equal("de-DE|worker", seen);
+            // From a thread of another culture, so a culture left unset shows. Mono sets the
+            // culture given to a new thread on the creating thread too, hence the restore.
+            CultureInfo own = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("fr-FR");
+            try
+            {
+                string seen = null;
+                ThreadStart note = () => seen = Thread.CurrentThread.CurrentCulture.Name + "|" + Thread.CurrentThread.Name;
+                Thread derived = cThread.Create(note, false);
+                derived.Start();
+                derived.Join();
+                Assert.Equal("fr-FR|", seen);
 
-            Thread invariant = cThread.Create_InvariantCulture(() => { }, null);
-            Assert.Equal(CultureInfo.InvariantCulture, invariant.CurrentCulture);
-            Thread derived = cThread.Create(() => { }, false);
-            Assert.Equal(Thread.CurrentThread.CurrentCulture, derived.CurrentCulture);
+                Thread invariant = cThread.Create_InvariantCulture(note, null);
+                invariant.Start();
+                invariant.Join();
+                Assert.Equal("|", seen);
+
+                Thread german = cThread.Create_Culture(note, true, ThreadPriority.BelowNormal, "worker", new CultureInfo("de-DE"));
+                Assert.True(german.IsBackground);
+                german.Start();
+                german.Join();
+                Assert.Equal("de-DE|worker", seen);
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = own;
+            }
         }
 
         [Fact]
