@@ -81,6 +81,7 @@ namespace Bootloader.CalviLor
         private cProbitConnectionInfo m_connection;
         private string m_pw;
         public string m_logdata = "";
+        private object m_logdata_lock = new object();
 
 
         public dUpdate m_update;
@@ -165,7 +166,10 @@ namespace Bootloader.CalviLor
             if (m_download_active == true)
             {
                 m_try_abort = true;
-                m_logdata += "Try abort.\r\n";
+                lock (m_logdata_lock)
+                {
+                    m_logdata += "Try abort.\r\n";
+                }
             }
         }
 
@@ -1325,10 +1329,11 @@ namespace Bootloader.CalviLor
                         {
                             bResult = WaitForAck();
                         }
-                        // The global-erase code is sent only when the caller passes an empty
-                        // _data, so callers must clear it first. With data present, only the
-                        // opcode is sent and any erase list is left to the device.
-                        if (_data.Count == 0)
+                        // The global-erase code is sent only when the opcode was acknowledged
+                        // and the caller passes an empty _data, so callers must clear it first.
+                        // With data present, only the opcode is sent and any erase list is left
+                        // to the device.
+                        if (bResult && _data.Count == 0)
                         {
                             output = new byte[2];
                             // 0xFF with its complement 0x00 asks for a full erase; WaitForAckLong
@@ -1356,7 +1361,7 @@ namespace Bootloader.CalviLor
                         {
                             bResult = WaitForAck();
                         }
-                        if (_data.Count == 0)
+                        if (bResult && _data.Count == 0)
                         {
                             output = new byte[3];
                             // 0xFFFF selects the mass erase in the extended erase; the checksum is
@@ -1469,38 +1474,43 @@ namespace Bootloader.CalviLor
                 }
             }
 
-            //if line should be deleted, search position to delete from existing log data
-            if (replace_last_line == true)
+            // The abort request from another thread appends to the log as well, so the log is
+            // changed under a lock.
+            lock (m_logdata_lock)
             {
-                //remove last newline if available
-                if (m_logdata.EndsWith("\r\n") == true)
+                //if line should be deleted, search position to delete from existing log data
+                if (replace_last_line == true)
                 {
-                    m_logdata = m_logdata.Remove(m_logdata.Length - 2);
-                }
-
-                //search last newline
-                int last_newline_pos = m_logdata.LastIndexOf("\r\n");
-                // If there is no earlier newline, the whole log is the last line and is cleared.
-                if (last_newline_pos < 0)
-                {
-                    //search failed -> delete hole log data
-                    m_logdata = "";
-                }
-                else
-                {
-                    //serach seemed to be successful -> cut string on posision of newline
-                    if ((last_newline_pos + 2) < m_logdata.Length)
+                    //remove last newline if available
+                    if (m_logdata.EndsWith("\r\n") == true)
                     {
-                        m_logdata = m_logdata.Remove(last_newline_pos + 2);
+                        m_logdata = m_logdata.Remove(m_logdata.Length - 2);
+                    }
+
+                    //search last newline
+                    int last_newline_pos = m_logdata.LastIndexOf("\r\n");
+                    // If there is no earlier newline, the whole log is the last line and is cleared.
+                    if (last_newline_pos < 0)
+                    {
+                        //search failed -> delete hole log data
+                        m_logdata = "";
+                    }
+                    else
+                    {
+                        //serach seemed to be successful -> cut string on posision of newline
+                        if ((last_newline_pos + 2) < m_logdata.Length)
+                        {
+                            m_logdata = m_logdata.Remove(last_newline_pos + 2);
+                        }
                     }
                 }
-            }
 
-            //add string to log data
-            m_logdata += clean_str;
-            if (newline == true)
-            {
-                m_logdata += "\r\n";
+                //add string to log data
+                m_logdata += clean_str;
+                if (newline == true)
+                {
+                    m_logdata += "\r\n";
+                }
             }
 
             if (m_update != null)
@@ -1529,10 +1539,14 @@ namespace Bootloader.CalviLor
                 try
                 {
                     m_logfile.Seek(0, SeekOrigin.End);
-                    m_logdata += "\r\n\r\n\r\n";
-                    // The length is the character count, which matches the encoded byte count only
-                    // for single-byte encodings.
-                    m_logfile.Write(Encoding.Default.GetBytes(m_logdata), 0, Convert.ToInt32(m_logdata.Length));
+                    lock (m_logdata_lock)
+                    {
+                        m_logdata += "\r\n\r\n\r\n";
+                    }
+                    // The whole encoded text is written; with a multi-byte encoding it is longer
+                    // than the character count.
+                    byte[] log_bytes = Encoding.Default.GetBytes(m_logdata);
+                    m_logfile.Write(log_bytes, 0, log_bytes.Length);
                 }
                 catch
                 {
@@ -1651,8 +1665,8 @@ namespace Bootloader.CalviLor
                     if (ReadRegister(mode_reg_addr, ref mode_reg))
                     {
                         mode_reg &= ~(0x00000003 << (io * 2));
-                        // This OR uses an inverted mask.
-                        mode_reg |= ~(0x00000001 << (io * 2));
+                        // Mode 01 makes the pin a general-purpose output.
+                        mode_reg |= (0x00000001 << (io * 2));
                         return WriteRegister(mode_reg_addr, mode_reg);
                     }
                 }

@@ -93,7 +93,10 @@ namespace Bootloader.QuavaRia
             if (m_download_active == true)
             {
                 m_try_abort = true;
-                m_logdata += "Try abort.\r\n";
+                lock (m_logdata_lock)
+                {
+                    m_logdata += "Try abort.\r\n";
+                }
             }
         }
 
@@ -189,26 +192,32 @@ namespace Bootloader.QuavaRia
                 m_timeout_exception_valid = false;
 
                 // write log
-                if ((m_try_abort == true) && (m_download_result == 0))
+                lock (m_logdata_lock)
                 {
-                    m_logdata += "Update aborted.\r\n";
-                }
-                if ((m_try_abort == false) && (m_download_result == 0))
-                {
-                    m_logdata += "Update exited without known reason.\r\n";
-                }
-                if (m_download_result == 1)
-                {
-                    m_logdata += "Update finished.\r\n";
-                }
-                if (m_download_result == -1)
-                {
-                    m_logdata += "Update failed.\r\n";
+                    if ((m_try_abort == true) && (m_download_result == 0))
+                    {
+                        m_logdata += "Update aborted.\r\n";
+                    }
+                    if ((m_try_abort == false) && (m_download_result == 0))
+                    {
+                        m_logdata += "Update exited without known reason.\r\n";
+                    }
+                    if (m_download_result == 1)
+                    {
+                        m_logdata += "Update finished.\r\n";
+                    }
+                    if (m_download_result == -1)
+                    {
+                        m_logdata += "Update failed.\r\n";
+                    }
                 }
             }
             else
             {
-                m_logdata += "Failed to open firmware data.\r\n";
+                lock (m_logdata_lock)
+                {
+                    m_logdata += "Failed to open firmware data.\r\n";
+                }
             }
 
             SaveLog();
@@ -385,6 +394,9 @@ namespace Bootloader.QuavaRia
                         {
                             if (m_current_download_file_index < m_filenames.Count)
                             {
+                                // The controller restarts for the next file, so timeouts are
+                                // ignored again until its second waiting message.
+                                m_timeout_exception_valid = false;
                                 this.m_download_state = WAIT_FOR_BOOTLOADER;
                             }
                             else
@@ -575,10 +587,15 @@ namespace Bootloader.QuavaRia
                     new_str += c.ToString();
                 }
             }
-            m_logdata += new_str;
-            if (newline == true)
+            // The abort request from another thread appends to the log as well, so the log is
+            // changed under a lock.
+            lock (m_logdata_lock)
             {
-                m_logdata += Convert.ToChar(13).ToString() + Convert.ToChar(10).ToString();
+                m_logdata += new_str;
+                if (newline == true)
+                {
+                    m_logdata += Convert.ToChar(13).ToString() + Convert.ToChar(10).ToString();
+                }
             }
 
             m_log_split += new_str;
@@ -616,11 +633,14 @@ namespace Bootloader.QuavaRia
                 try
                 {
                     writestream.Seek(0, SeekOrigin.End);
-                    m_logdata += "\r\n\r\n\r\n";
-                    // The length passed is the char count. With Encoding.Default a multi-byte
-                    // encoding could give more bytes than that, and the extra bytes would not be
-                    // written.
-                    writestream.Write(Encoding.Default.GetBytes(m_logdata), 0, Convert.ToInt32(m_logdata.Length));
+                    lock (m_logdata_lock)
+                    {
+                        m_logdata += "\r\n\r\n\r\n";
+                    }
+                    // The whole encoded text is written; with a multi-byte encoding such as UTF-8
+                    // it is longer than the char count.
+                    byte[] log_bytes = Encoding.Default.GetBytes(m_logdata);
+                    writestream.Write(log_bytes, 0, log_bytes.Length);
                 }
                 catch
                 {
@@ -791,6 +811,7 @@ namespace Bootloader.QuavaRia
 
         private string m_log_split;
         public string m_logdata = "";
+        private object m_logdata_lock = new object();
         private cProbitConnectionInfo m_connection;
         private string m_pw;
 
