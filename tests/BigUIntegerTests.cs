@@ -65,6 +65,18 @@ namespace Tests
             }
         }
 
+        // A divisor whose top digit is small, here 1, needs the estimate of each quotient digit
+        // taken as if both numbers were shifted until the divisor's top bit is set.
+        [Fact]
+        public void DivisionByADivisorWithASmallTopDigitMatchesSystemNumerics()
+        {
+            BigInteger a = RandomBig(new Random(8), 40);
+            BigInteger b = (BigInteger.One << 65) - 1;
+
+            Assert.Equal(a / b, ToBig(cBigUInteger.Division(FromBig(a), FromBig(b))));
+            Assert.Equal(a % b, ToBig(cBigUInteger.Modulo(FromBig(a), FromBig(b))));
+        }
+
         [Fact]
         public void ModularPowerAndBigEndianBytesMatchSystemNumerics()
         {

@@ -1599,6 +1599,15 @@ namespace SupportLibrary.Crypto
                 int bmp1_m1 = bmp - 1;
                 int bpbmp = n - 1 - bmp1_m1;
                 UInt32 bm1 = a.GetADigit(bmp - 1);
+                // The estimate below is taken as if the window and the divisor were both shifted
+                // left until the divisor's top bit is set; bm1_shifted is the divisor's top digit
+                // then.
+                int shift = 0;
+                while ((bm1 << shift) < 0x80000000)
+                {
+                    shift++;
+                }
+                UInt64 bm1_shifted = ((UInt64)bm1 << shift) | ((UInt64)a.GetADigit(bmp - 2) >> (DIGIT_SIZE_IN_BITS - shift));
                 cBigUInteger r1 = null;
                 cBigUInteger a1 = new cBigUInteger(a);
                 cBigUInteger nj = new cBigUInteger();
@@ -1609,10 +1618,11 @@ namespace SupportLibrary.Crypto
                     // One quotient digit is found per window.
                     nj.CopyDigits(r, j, 0, bmp1);
 
-                    // The quotient digit is estimated from the top two digits of the window and
-                    // the top digit of the divisor. This estimate is never below the true digit,
-                    // and the loop below corrects it downward.
-                    UInt64 qj = nj.GetTwoDigits(bmp1_m1) / ((UInt64)(bm1));
+                    // The quotient digit is estimated from the top two digits of the shifted window
+                    // and the top digit of the shifted divisor. This estimate is never below the
+                    // true digit and at most two above it, and the loop below corrects it
+                    // downward.
+                    UInt64 qj = ((nj.GetTwoDigits(bmp1_m1) << shift) | ((UInt64)nj.GetADigit(bmp1_m1 - 1) >> (DIGIT_SIZE_IN_BITS - shift))) / bm1_shifted;
                     if (qj > 0)
                     {
                         r1 = a1.ShortMultiply(qj);

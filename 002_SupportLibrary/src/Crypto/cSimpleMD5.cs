@@ -140,7 +140,7 @@ namespace SupportLibrary.Crypto
 
 
                                     // append length of message (before pre-processing), in bits, as 64-bit little-endian integer
-                                    long num_bits_array = (input_data.Length) * 8;
+                                    long num_bits_array = (long)(input_data.Length) * 8;
                                     data_block[BYTE_BLOCK_SIZE - 8] = (byte)((num_bits_array) & 0xFF);
                                     data_block[BYTE_BLOCK_SIZE - 7] = (byte)((num_bits_array >> 8) & 0xFF);
                                     data_block[BYTE_BLOCK_SIZE - 6] = (byte)((num_bits_array >> 16) & 0xFF);
@@ -197,7 +197,10 @@ namespace SupportLibrary.Crypto
                 {
                     if (compute_reference)
                     {
-                        return (System.Security.Cryptography.MD5.Create().ComputeHash(input_data));
+                        using (System.Security.Cryptography.MD5 md5 = System.Security.Cryptography.MD5.Create())
+                        {
+                            return (md5.ComputeHash(input_data));
+                        }
                     }
                     else
                     {

@@ -194,7 +194,13 @@ namespace SupportLibrary.Crypto
         {
             if (data_to_sign == null) return null;
             if (data_to_sign.Length == 0) return new byte[0];
-            if (use_hash) data_to_sign = System.Security.Cryptography.SHA256.Create().ComputeHash(data_to_sign);
+            if (use_hash)
+            {
+                using (SHA256 sha = SHA256.Create())
+                {
+                    data_to_sign = sha.ComputeHash(data_to_sign);
+                }
+            }
 
             // Always in Little Endian
             cBigUInteger data_in = new cBigUInteger(data_to_sign, false);
@@ -215,7 +221,13 @@ namespace SupportLibrary.Crypto
             if (data_signature == null) return false;
             if (data_signature.Length == 0) return false;
 
-            if (use_hash) data_to_verify = System.Security.Cryptography.SHA256.Create().ComputeHash(data_to_verify);
+            if (use_hash)
+            {
+                using (SHA256 sha = SHA256.Create())
+                {
+                    data_to_verify = sha.ComputeHash(data_to_verify);
+                }
+            }
 
             // Always in Little Endian
             cBigUInteger data_in = new cBigUInteger(data_signature, false);

@@ -72,8 +72,10 @@ namespace SupportLibrary.CryptoRSA
 
 			if (use_hash)
 			{
-				SHA256Managed sha = new SHA256Managed();
-				data_to_sign = sha.ComputeHash(data_to_sign);
+				using (SHA256Managed sha = new SHA256Managed())
+				{
+					data_to_sign = sha.ComputeHash(data_to_sign);
+				}
 			}
 
 			byte[] bytes = cBigUInteger.ExponationModulo(new cBigUInteger(data_to_sign, false), this.m_rsa_modulus, this.m_private_key).Serialize();
@@ -104,8 +106,10 @@ namespace SupportLibrary.CryptoRSA
 
 			if (use_hash)
 			{
-				SHA256Managed sha = new SHA256Managed();
-				data_to_verify = sha.ComputeHash(data_to_verify);
+				using (SHA256Managed sha = new SHA256Managed())
+				{
+					data_to_verify = sha.ComputeHash(data_to_verify);
+				}
 			}
 
 			byte[] bytes = cBigUInteger.ExponationModulo(new cBigUInteger(data_signature, false), this.m_rsa_modulus, this.m_public_key).Serialize();
