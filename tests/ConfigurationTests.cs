@@ -24,7 +24,9 @@ namespace Tests
             Assert.Equal("line1\nline2", text);
             int count = 0;
             Assert.True(config.GetConfig("count", ref count));
+            count = 5;
             Assert.False(config.GetConfig("count", ref count, 0, 10));
+            Assert.Equal(5, count);
             bool flag = false;
             Assert.True(config.GetConfig("flag", ref flag));
             Assert.True(flag);
@@ -34,8 +36,13 @@ namespace Tests
 
             config.ModifyAddConfig("login_username", "pitbull");
             config.ModifyAddConfig("new_item", "1");
+            // A backslash before an n is no line break, and a UNC path keeps its two backslashes.
+            config.ModifyAddConfig("path", @"\\server\new\r" + "\\\n1");
             Assert.True(config.Store());
-            Assert.Equal("login_username=pitbull\r\nurl=a=b\r\ncount=12\r\nflag=true\r\ntext=line1\\nline2\r\nnew_item=1\r\n", File.ReadAllText("config1.cfg"));
+            Assert.Equal("login_username=pitbull\r\nurl=a=b\r\ncount=12\r\nflag=true\r\ntext=line1\\nline2\r\nnew_item=1\r\npath=\\\\server\\\\new\\\\r\\\\\\n1\r\n", File.ReadAllText("config1.cfg"));
+            Assert.True(config.Load());
+            Assert.True(config.GetConfig("path", ref text));
+            Assert.Equal(@"\\server\new\r" + "\\\n1", text);
 
             Assert.False(new cConfigurationHandler("config_missing.cfg").Load());
         }
@@ -70,6 +77,19 @@ namespace Tests
 
             Assert.True(cached.WriteVariable("ratio", 3));
             Assert.DoesNotContain("ratio=3", File.ReadAllText("config2.cfg"));
+            // While another program reads the file and lets nobody else read it, a direct write
+            // fails and keeps the file's items.
+            using (new FileStream("config2.cfg", FileMode.Open, FileAccess.Read, FileShare.Write))
+            {
+                Assert.False(direct.WriteVariable("locked", 1));
+            }
+            Assert.StartsWith("mykey=1\r\nposition", File.ReadAllText("config2.cfg").Replace("\r\n", "\n").Replace("\n", "\r\n"));
+            // A cache that cannot be written is not reported as written.
+            cConfigurationHandler2 unwritable = new cConfigurationHandler2("config_folder", true);
+            Assert.True(unwritable.WriteVariable("x", 1));
+            Directory.CreateDirectory("config_folder");
+            Assert.False(unwritable.WriteCache());
+            Directory.Delete("config_folder");
             Assert.True(cached.WriteCache());
             Assert.Contains("ratio=3", File.ReadAllText("config2.cfg"));
             Assert.True(cached.Clear());

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.IO;
+using System.Text.RegularExpressions;
 
 namespace SupportLibrary.ConfigurationHandler
 {
@@ -47,8 +48,11 @@ namespace SupportLibrary.ConfigurationHandler
             public override string ToString()
             {
                 // Line breaks inside a value are stored as the two-character sequences \r and \n
-                // so each item stays on one line; Load turns them back.
-                String result = m_value.Replace("\r", "\\r");
+                // so each item stays on one line; Load turns them back. A run of backslashes in
+                // front of an r, n or line break is doubled first, so a path such as C:\new keeps
+                // its backslash, and other backslashes are stored as they are.
+                String result = Regex.Replace(m_value, @"\\+(?=[rn\r\n])", "$0$0");
+                result = result.Replace("\r", "\\r");
                 result = result.Replace("\n", "\\n");
 
                 return m_name + cConfigurationHandler.SPLIT_STRING[0] + result;
@@ -95,11 +99,13 @@ namespace SupportLibrary.ConfigurationHandler
                     try
                     {
                         String l = sr.ReadLine();
-                        // A read error stops reading but the lines read so far are still parsed.
+                        // A read error stops reading; the lines read so far are still parsed, but
+                        // false is returned.
                         config_lines.Add(l);
                     }
                     catch
                     {
+                        result = false;
                         break;
                     }
                 }
@@ -125,11 +131,9 @@ namespace SupportLibrary.ConfigurationHandler
                         // We need at least 2 items, [0] is name and [1] is value.
                         if (item.Length == 2 && item[0].Equals("") == false)
                         {
-                           // Now resolve \r and \n in the string value.
-                            item[1] = item[1].Replace(@"\r", "\r");
-                            // Escapes are decoded after trimming, so an encoded line break at
-                            // either end survives.
-                            item[1] = item[1].Replace(@"\n", "\n");
+                           // Now resolve \r and \n in the string value. Escapes are decoded
+                            // after trimming, so an encoded line break at either end survives.
+                            item[1] = Regex.Replace(item[1], @"(\\+)([rn])", ResolveEscape);
 
                            // Add this item to our list. The list is based on a class cConfigData that has the two vital fields.
                            ModifyAddConfig(item[0], item[1]);
@@ -140,7 +144,8 @@ namespace SupportLibrary.ConfigurationHandler
                 // Finish off the file access.
                 sr.Close();
 
-                // A file that opened counts as loaded even if it holds no items.
+                // A file that opened and was read to its end counts as loaded even if it holds no
+                // items.
                 return result;
             }
             else
@@ -201,10 +206,10 @@ namespace SupportLibrary.ConfigurationHandler
                 }
                 catch
                 { 
+                    result = false;
                 }
 
-                // Write errors are swallowed and true is still returned, so a partly written file
-                // is reported as stored.
+                // A write error gives false, since the file may be only partly written.
                 sw.Close();
                 return result;
             }
@@ -322,13 +327,13 @@ namespace SupportLibrary.ConfigurationHandler
 
         public bool GetConfig(String name, ref int value, int? min, int? max)
         {
+            // An out-of-range number is put back to the caller's value before false is returned.
+            int default_value = value;
             String temp = "";
             if (GetConfig(name, ref temp))
             {
                 try
                 {
-                    // value is assigned before the range check, so an out-of-range number is still
-                    // written to the ref value while false is returned.
                     value = System.Convert.ToInt32(temp);
 
                     if (min != null && max != null)
@@ -362,6 +367,7 @@ namespace SupportLibrary.ConfigurationHandler
                 }
             }
 
+            value = default_value;
             return false;
         }
 
@@ -384,6 +390,21 @@ namespace SupportLibrary.ConfigurationHandler
             }
 
             return false;
+        }
+
+        /// <summary>
+        /// Of a run of backslashes before r or n, each pair stands for one backslash, and an odd
+        /// one left over makes the line break.
+        /// </summary>
+        private static String ResolveEscape(Match match)
+        {
+            String backslashes = match.Groups[1].Value;
+            String result = backslashes.Substring(0, backslashes.Length / 2);
+            if (backslashes.Length % 2 == 0)
+            {
+                return result + match.Groups[2].Value;
+            }
+            return result + ((match.Groups[2].Value == "r") ? "\r" : "\n");
         }
     }
 }

@@ -48,7 +48,8 @@ namespace SupportLibrary.ConfigurationHandler
             // Create config item with all items filled. No parsing. Line is calculated internally.
             public cConfigData(string name, string value)
             {
-                this.m_name = name;
+                // Spaces are removed from the name as when a line is parsed.
+                this.m_name = name.Replace(" ", "");
                 this.m_value = value;
                 this.m_valid = true;
                 this.m_line = this.GetLine();
@@ -129,6 +130,7 @@ namespace SupportLibrary.ConfigurationHandler
         // the user explicetly orders the cache stored. If the software for example crashes then we can still get back the settings from before they were cached. The drawback is that
         // we have to be sure that the cache is stored before we close the software.
         // If the file can't be found then the configuration starts empty and the read operations will fail.
+        // If it is there but can't be read, there is no cache: writes fail until Clear starts an empty one.
         public cConfigurationHandler2(string filename, bool cached_mode)
         {
             // In uncached mode every read and write opens the file again, so changes made to the
@@ -154,7 +156,7 @@ namespace SupportLibrary.ConfigurationHandler
             // the file in both modes.
             if (this.m_cached_mode)
             {
-                this.m_cached_config.Clear();
+                this.m_cached_config = new List<cConfigData>();
                 config = this.m_cached_config;
             }
             else
@@ -162,9 +164,7 @@ namespace SupportLibrary.ConfigurationHandler
                 config = new List<cConfigData>();
             }
 
-            this.WriteConfigData(config);
-
-            return true;
+            return this.WriteConfigData(config);
         }
 
         // Write a variable marking the variable name and the item to write. It should be ready to saved in the system.
@@ -180,14 +180,14 @@ namespace SupportLibrary.ConfigurationHandler
                 config = this.ReadConfigData();
             }
 
-            if (item != null)
+            // Without the file's items (it could not be read) nothing is written, so they are not
+            // lost.
+            if (item != null && config != null)
             {
                 // Values are stored with ToString, so a type whose ToString is not readable back
                 // by the read functions cannot be restored.
                 cConfigData cd = new cConfigData(name, item.ToString());
 
-                // The name is not space-stripped here as it is when a line is parsed, so a name
-                // with spaces written now will not match after the file is read again.
                 int index = this.SearchLine(cd.m_name, config);
 
                 // It exists so modify it.
@@ -206,7 +206,7 @@ namespace SupportLibrary.ConfigurationHandler
                 if (!m_cached_mode)
                 {
                     // Save the configuration file to disk.
-                    this.WriteConfigData(config);
+                    return this.WriteConfigData(config);
                 }
 
                 return true;
@@ -220,7 +220,7 @@ namespace SupportLibrary.ConfigurationHandler
         {
             if (this.m_cached_mode)
             {
-                this.WriteConfigData(this.m_cached_config);
+                return this.WriteConfigData(this.m_cached_config);
             }
 
             return true;
@@ -418,9 +418,8 @@ namespace SupportLibrary.ConfigurationHandler
             {
                 try
                 {    
-                    // Type.GetType returns null for an unknown name without throwing, so true can
-                    // come back with a null type.
-                    item = Type.GetType(result);
+                    // An unknown name throws here, so false comes back and item is kept.
+                    item = Type.GetType(result, true);
                     return true;
                 }
                 catch
@@ -442,7 +441,7 @@ namespace SupportLibrary.ConfigurationHandler
                 {
                     // The assembly name is appended to form an assembly-qualified name, e.g.
                     // "My.Type, MyAssembly".
-                    item = Type.GetType(result + ", " + assembly);
+                    item = Type.GetType(result + ", " + assembly, true);
                     return true;
                 }
                 catch
@@ -502,9 +501,9 @@ namespace SupportLibrary.ConfigurationHandler
             {
                 for (int i = 0; i < config.Count; i++)
                 {
-                    // Exact, case sensitive match on the valid item's name; invalid raw lines are
-                    // never found.
-                    if (config[i].m_name == search_name && config[i].m_valid)
+                    // Case sensitive match on the valid item's name, spaces left out as in stored
+                    // names; invalid raw lines are never found.
+                    if (config[i].m_name == search_name.Replace(" ", "") && config[i].m_valid)
                     {
                         result = i;
                         break;
@@ -522,7 +521,8 @@ namespace SupportLibrary.ConfigurationHandler
         {
             List<cConfigData> config = new List<cConfigData>();
 
-            // A missing file gives an empty list, not null, so callers can add to it.
+            // A missing file gives an empty list, not null, so callers can add to it. A file that
+            // is there but cannot be opened or read to its end gives null.
             if (File.Exists(m_filename))
             {
                 StreamReader sr = null;
@@ -538,6 +538,7 @@ namespace SupportLibrary.ConfigurationHandler
                         sr.Close();
                     }
                     sr = null;
+                    config = null;
                 }
 
                 if (sr != null)
@@ -562,6 +563,7 @@ namespace SupportLibrary.ConfigurationHandler
                         catch
                         {
                             eof = true;
+                            config = null;
                         }
                     }
                     sr.Close();
@@ -571,8 +573,8 @@ namespace SupportLibrary.ConfigurationHandler
             return config;
         }
 
-        // Write configuration data to file.
-        private void WriteConfigData(List<cConfigData> config)
+        // Write configuration data to file. False when there is nothing to write or writing failed.
+        private bool WriteConfigData(List<cConfigData> config)
         {
             if (config != null)
             {
@@ -592,6 +594,7 @@ namespace SupportLibrary.ConfigurationHandler
                     }
                     sw.Flush();
                     sw.Close();
+                    return true;
                 }
                 catch
                 {
@@ -601,6 +604,7 @@ namespace SupportLibrary.ConfigurationHandler
                     }
                 }
             }
+            return false;
         }
     }
 }
