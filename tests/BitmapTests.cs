@@ -44,6 +44,7 @@ namespace Tests
 
         // Pure red matches red's hue and saturation; the new colour takes the brightness that
         // each mode reads from the pixel: its brightness (0.5), its red (1), green (0) or blue (0).
+        // The 24 bpp rows of two pixels carry padding, so the second row must be found anew.
         [Fact]
         public void HueSaturationModesKeepThePixelsBrightness()
         {
@@ -56,11 +57,12 @@ namespace Tests
             };
             foreach (var mode in expected)
             {
-                using (Bitmap bitmap = Filled(2, 1, PixelFormat.Format32bppArgb, Color.FromArgb(255, 0, 0)))
+                using (Bitmap bitmap = Filled(2, 2, PixelFormat.Format24bppRgb, Color.FromArgb(255, 0, 0)))
                 {
                     bitmap.SetPixel(1, 0, Color.FromArgb(0, 255, 0));
-                    cBitmap.ReplaceColor(bitmap, mode.Item1, Color.FromArgb(255, 0, 0), Color.FromArgb(0, 0, 255), new Rectangle(0, 0, 2, 1));
+                    cBitmap.ReplaceColor(bitmap, mode.Item1, Color.FromArgb(255, 0, 0), Color.FromArgb(0, 0, 255), new Rectangle(0, 0, 2, 2));
                     Assert.Equal(mode.Item2.ToArgb(), bitmap.GetPixel(0, 0).ToArgb());
+                    Assert.Equal(mode.Item2.ToArgb(), bitmap.GetPixel(1, 1).ToArgb());
                     Assert.Equal(Color.FromArgb(0, 255, 0).ToArgb(), bitmap.GetPixel(1, 0).ToArgb());
                 }
             }

@@ -88,12 +88,15 @@ namespace Tests
                 form.Controls.Add(grid);
                 grid.Columns.Add("col", "col");
                 grid.Columns[0].Tag = "col_item";
+                grid.Columns.Add("plain", "Plain");
                 grid.Rows.Add("x");
                 grid.Rows[0].Cells[0].Tag = "cell_item";
 
                 cLanguageHandler2.ReplaceRecursive(form);
 
-                Assert.Equal("Spalte", grid.Columns[0].Name);
+                Assert.Equal("Spalte", grid.Columns[0].HeaderText);
+                Assert.Equal("col", grid.Columns[0].Name);
+                Assert.Equal("Plain", grid.Columns[1].HeaderText);
                 Assert.Equal("Zelle", grid.Rows[0].Cells[0].Value);
             }
         }

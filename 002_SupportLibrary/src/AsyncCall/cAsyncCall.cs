@@ -134,7 +134,8 @@ namespace SupportLibrary.AsyncCall
         /// <summary>
         /// Blocks until the call ends and rethrows any exception it raised. Only the
         /// object-returning delegate yields a result; the others return null. Calling it twice on
-        /// one instance throws from the delegate's EndInvoke.
+        /// one instance throws from the delegate's EndInvoke. The wait handle of a call that ended
+        /// without an exception is closed here, so WaitOne belongs before it.
         /// </summary>
         public static object EndInvoke(cAsyncCall async)
         {
@@ -169,6 +170,7 @@ namespace SupportLibrary.AsyncCall
                         }
                         break;
                 }  
+                async.m_ar.AsyncWaitHandle.Close();
                 return async.m_result;
             }
             return null;

@@ -281,9 +281,9 @@ namespace SupportLibrary.LanguageHandler
         {
             if (dgvc != null)
             {
-                // The column's Name is changed rather than its HeaderText, so code that later
-                // finds the column by Name sees the translated text.
-                dgvc.Name = cLanguageHandler2.GetLanguageItem(dgvc);
+                // The visible HeaderText is translated; the Name stays, so code can still find
+                // the column by it.
+                dgvc.HeaderText = cLanguageHandler2.GetLanguageItem(dgvc);
             }
         }
 
@@ -480,9 +480,9 @@ namespace SupportLibrary.LanguageHandler
                     }
                 }
 
-                // Without a usable Tag the Name is returned, which ReplaceRecursive then writes
-                // back unchanged.
-                return dgvc.Name;
+                // Without a usable Tag the HeaderText is returned, which ReplaceRecursive then
+                // writes back unchanged.
+                return dgvc.HeaderText;
             }
 
             return "";

@@ -35,33 +35,36 @@ namespace SupportLibrary.LogConsole
     /// <returns></returns>
     public static bool OpenOutput(string log_file)
     {
-      // OpenOutput and CloseOutput don't take debug_lock, so calling them while another thread
-      // logs can race with Output.
       if (m_ignore_logging)
         return false;
 
-      try
+      // The writer is replaced under debug_lock, so a line that another thread logs meanwhile
+      // goes to the old or the new file, not to a closed writer.
+      lock (debug_lock)
       {
-        // Close if it is already opened and re-open
-        if (log_writer != null)
+        try
         {
-          // Reopening closes the old writer first, so opening twice never leaves two handles open.
-          log_writer.Flush();
-          log_writer.Close();
+          // Close if it is already opened and re-open
+          if (log_writer != null)
+          {
+            // Reopening closes the old writer first, so opening twice never leaves two handles open.
+            log_writer.Flush();
+            log_writer.Close();
+            log_writer = null;
+          }
+
+          // Open in append mode
+          log_writer = new StreamWriter(log_file, true);
+          // Go to the end of the file stream.
+          log_writer.BaseStream.Seek(0, SeekOrigin.End);
+          return true;
+        }
+        catch
+        {
+          // On failure the writer is cleared, so Output quietly writes nothing until the next
+          // successful open.
           log_writer = null;
         }
-
-        // Open in append mode
-        log_writer = new StreamWriter(log_file, true);
-        // Go to the end of the file stream.
-        log_writer.BaseStream.Seek(0, SeekOrigin.End);
-        return true;
-      }
-      catch
-      {
-        // On failure the writer is cleared, so Output quietly writes nothing until the next
-        // successful open.
-        log_writer = null;
       }
 
       return false;
@@ -76,20 +79,23 @@ namespace SupportLibrary.LogConsole
       if (m_ignore_logging)
         return false;
 
-      try
+      lock (debug_lock)
       {
-        if (log_writer != null)
+        try
         {
-          log_writer.Flush();
-          log_writer.Close();
+          if (log_writer != null)
+          {
+            log_writer.Flush();
+            log_writer.Close();
+            log_writer = null;
+          }
+
+          return true;
+        }
+        catch
+        {
           log_writer = null;
         }
-
-        return true;
-      }
-      catch
-      {
-        log_writer = null;
       }
 
       return false;

@@ -61,9 +61,10 @@ namespace SupportLibrary.PropertyGrid
         }
 
         SizeF textSize;
-        // The Graphics object is not disposed here.
-        Graphics g = Graphics.FromHwnd(propertyGrid.Handle);
-        textSize = g.MeasureString(sLongestString, propertyGrid.Font);
+        using (Graphics g = Graphics.FromHwnd(propertyGrid.Handle))
+        {
+          textSize = g.MeasureString(sLongestString, propertyGrid.Font);
+        }
 
         // The measured width gets a 5% margin plus iPadding, e.g. 200 px becomes 210 + iPadding.
         MoveSplitter(propertyGrid, Convert.ToInt32(SupportLibrary.Numbers.cNumbers.Round(textSize.Width * 1.05)) + iPadding);

@@ -203,8 +203,9 @@ namespace SupportLibrary.Time
                 jitter_ms = 100;
             }
             // Seeding from the low 32 bits of the clock gives a different sequence for calls made
-            // at different ticks.
-            System.Threading.Thread.Sleep(new Random((int)(System.DateTime.Now.Ticks & 0x00000000FFFFFFFF)).Next(0, jitter_ms));
+            // at different ticks; the thread's ID is mixed in, so threads calling at the same tick
+            // get different sequences too.
+            System.Threading.Thread.Sleep(new Random((int)(System.DateTime.Now.Ticks & 0x00000000FFFFFFFF) ^ Thread.CurrentThread.ManagedThreadId).Next(0, jitter_ms));
             return DateTime.Now;
         }
     }
