@@ -63,18 +63,13 @@ namespace Tests
                 left.BitLShift(37);
                 Assert.Equal((a >> 37) << 37, ToBig(left));
             }
-        }
 
-        // A divisor whose top digit is small, here 1, needs the estimate of each quotient digit
-        // taken as if both numbers were shifted until the divisor's top bit is set.
-        [Fact]
-        public void DivisionByADivisorWithASmallTopDigitMatchesSystemNumerics()
-        {
-            BigInteger a = RandomBig(new Random(8), 40);
-            BigInteger b = (BigInteger.One << 65) - 1;
-
-            Assert.Equal(a / b, ToBig(cBigUInteger.Division(FromBig(a), FromBig(b))));
-            Assert.Equal(a % b, ToBig(cBigUInteger.Modulo(FromBig(a), FromBig(b))));
+            // A divisor whose top digit is small, here 1, must not make the estimate of each
+            // quotient digit overshoot.
+            BigInteger dividend = RandomBig(random, 40);
+            BigInteger divisor = (BigInteger.One << 65) - 1;
+            Assert.Equal(dividend / divisor, ToBig(cBigUInteger.Division(FromBig(dividend), FromBig(divisor))));
+            Assert.Equal(dividend % divisor, ToBig(cBigUInteger.Modulo(FromBig(dividend), FromBig(divisor))));
         }
 
         [Fact]
