@@ -10,10 +10,10 @@ namespace SupportLibrary.AsyncCall
     /// </summary>
     public class cAsyncCall
     {
-        private dVoidMethod m_method1 = null;
-        private dVoidMethodObject m_method2 = null;
-        private dObjectMethodObject m_method3 = null;
-        private dVoidMethodObjectArray m_method4 = null;
+        private dVoidMethod m_void_method = null;
+        private dVoidMethodObject m_void_method_object = null;
+        private dObjectMethodObject m_object_method_object = null;
+        private dVoidMethodObjectArray m_void_method_object_array = null;
 
         private object m_arg = null;
         private object[] m_arg_array = null;
@@ -29,7 +29,7 @@ namespace SupportLibrary.AsyncCall
         private cAsyncCall(dVoidMethod method)
         {
             m_result = null;
-            m_method1 = method;
+            m_void_method = method;
             index = 0;
             StartInvoke();
         }
@@ -37,7 +37,7 @@ namespace SupportLibrary.AsyncCall
         private cAsyncCall(dVoidMethodObject method, object arg)
         {
             m_result = null; 
-            m_method2 = method;
+            m_void_method_object = method;
             m_arg = arg;
             index = 1;
             StartInvoke();
@@ -46,7 +46,7 @@ namespace SupportLibrary.AsyncCall
         private cAsyncCall(dObjectMethodObject method, object arg)
         {
             m_result = null;
-            m_method3 = method;
+            m_object_method_object = method;
             m_arg = arg;
             index = 2;
             StartInvoke();
@@ -55,7 +55,7 @@ namespace SupportLibrary.AsyncCall
         private cAsyncCall(dVoidMethodObjectArray method, object[] arg)
         {
             m_result = null;
-            m_method4 = method;
+            m_void_method_object_array = method;
             m_arg_array = arg;
             index = 3;
             StartInvoke();
@@ -76,35 +76,35 @@ namespace SupportLibrary.AsyncCall
                     break;
                 case 0:
                     {
-                        if (m_method1 != null)
+                        if (m_void_method != null)
                         {
                             // Delegate BeginInvoke is supported on .NET Framework only; it throws
                             // on .NET Core.
-                            m_ar = m_method1.BeginInvoke(null, null);
+                            m_ar = m_void_method.BeginInvoke(null, null);
                         }
                     }
                     break;
                 case 1:
                     {
-                        if (m_method2 != null)
+                        if (m_void_method_object != null)
                         {
-                            m_ar = m_method2.BeginInvoke(m_arg, null, null);
+                            m_ar = m_void_method_object.BeginInvoke(m_arg, null, null);
                         }
                     }
                     break;
                 case 2:
                     {
-                        if (m_method3 != null)
+                        if (m_object_method_object != null)
                         {
-                            m_ar = m_method3.BeginInvoke(m_arg, null, null);
+                            m_ar = m_object_method_object.BeginInvoke(m_arg, null, null);
                         }
                     }
                     break;
                 case 3:
                     {
-                        if (m_method4 != null)
+                        if (m_void_method_object_array != null)
                         {
-                            m_ar = m_method4.BeginInvoke(m_arg_array, null, null);
+                            m_ar = m_void_method_object_array.BeginInvoke(m_arg_array, null, null);
                         }
                     }
                     break;
@@ -151,22 +151,22 @@ namespace SupportLibrary.AsyncCall
                         break;
                     case 0:
                         {
-                            async.m_method1.EndInvoke(async.m_ar);
+                            async.m_void_method.EndInvoke(async.m_ar);
                         }
                         break;
                     case 1:
                         {
-                            async.m_method2.EndInvoke(async.m_ar);
+                            async.m_void_method_object.EndInvoke(async.m_ar);
                         }
                         break;
                     case 2:
                         {
-                            async.m_result = async.m_method3.EndInvoke(async.m_ar);
+                            async.m_result = async.m_object_method_object.EndInvoke(async.m_ar);
                         }
                         break;
                     case 3:
                         {
-                            async.m_method4.EndInvoke(async.m_ar);
+                            async.m_void_method_object_array.EndInvoke(async.m_ar);
                         }
                         break;
                 }  

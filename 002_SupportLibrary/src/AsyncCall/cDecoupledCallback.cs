@@ -18,16 +18,16 @@ namespace SupportLibrary.AsyncCall
 		private dVoidMethod m_decoupling_callback;
 		private Queue<object> m_decoupling_callback_queue = new Queue<object>();
 		private Control m_gui_thread_control;
-		private dVoidMethod m_callback1;
-		private dVoidMethodObject m_callback2;
-		private dVoidMethodObjectArray m_callback3;
+		private dVoidMethod m_void_callback;
+		private dVoidMethodObject m_object_callback;
+		private dVoidMethodObjectArray m_object_array_callback;
 
 		public cDecoupledCallback(dVoidMethod callback, Control gui_thread_control = null)
 		{
 			m_decoupling_callback = new dVoidMethod(DecouplingCallback);
 			m_gui_thread_control = gui_thread_control;
 
-			m_callback1 = callback;
+			m_void_callback = callback;
 		}
 
 		public cDecoupledCallback(dVoidMethodObject callback, Control gui_thread_control = null)
@@ -35,7 +35,7 @@ namespace SupportLibrary.AsyncCall
 			m_decoupling_callback = new dVoidMethod(DecouplingCallback);
 			m_gui_thread_control = gui_thread_control;
 
-			m_callback2 = callback;
+			m_object_callback = callback;
 		}
 
 		public cDecoupledCallback(dVoidMethodObjectArray callback, Control gui_thread_control = null)
@@ -43,7 +43,7 @@ namespace SupportLibrary.AsyncCall
 			m_decoupling_callback = new dVoidMethod(DecouplingCallback);
 			m_gui_thread_control = gui_thread_control;
 
-			m_callback3 = callback;
+			m_object_array_callback = callback;
 		}
 
 		public void Start()
@@ -153,18 +153,18 @@ namespace SupportLibrary.AsyncCall
 						{
 							try
 							{
-								if (m_callback1 != null)
+								if (m_void_callback != null)
 								{
 									// Invoke blocks this pool thread until the window thread has
 									// run the handler. Any exception, including one from a
 									// disposed window, is swallowed by the catch below.
-									m_gui_thread_control?.Invoke(m_callback1);
+									m_gui_thread_control?.Invoke(m_void_callback);
 								}
-								if (m_callback2 != null)
+								if (m_object_callback != null)
 								{
-									m_gui_thread_control?.Invoke(m_callback2, new object[] { local_object });
+									m_gui_thread_control?.Invoke(m_object_callback, new object[] { local_object });
 								}
-								if (m_callback3 != null)
+								if (m_object_array_callback != null)
 								{
 									if (local_object != null)
 									{
@@ -172,25 +172,25 @@ namespace SupportLibrary.AsyncCall
 										// A value of any other type is dequeued and silently
 										// dropped.
 										if (local_object.GetType() == typeof(object[]))
-											m_gui_thread_control?.Invoke(m_callback3, new object[] { (object[])local_object });
+											m_gui_thread_control?.Invoke(m_object_array_callback, new object[] { (object[])local_object });
 									}
-									else m_gui_thread_control?.Invoke(m_callback3, new object[] { (object[])local_object });
+									else m_gui_thread_control?.Invoke(m_object_array_callback, new object[] { (object[])local_object });
 								}
 							}
 							catch { }
 						}
 						else
 						{
-							m_callback1?.Invoke();
-							m_callback2?.Invoke(local_object);
-							if (m_callback3 != null)
+							m_void_callback?.Invoke();
+							m_object_callback?.Invoke(local_object);
+							if (m_object_array_callback != null)
 							{
 								if (local_object != null)
 								{
 									if (local_object.GetType() == typeof(object[])) 
-										m_callback3.Invoke((object[])local_object);
+										m_object_array_callback.Invoke((object[])local_object);
 								}
-								else m_callback3.Invoke((object[])local_object);
+								else m_object_array_callback.Invoke((object[])local_object);
 							}
 						}
 					}
@@ -222,38 +222,38 @@ namespace SupportLibrary.AsyncCall
 					{
 						try
 						{
-							if (m_callback1 != null)
+							if (m_void_callback != null)
 							{
-								m_gui_thread_control?.Invoke(m_callback1);
+								m_gui_thread_control?.Invoke(m_void_callback);
 							}
-							if (m_callback2 != null)
+							if (m_object_callback != null)
 							{
-								m_gui_thread_control?.Invoke(m_callback2, new object[] { local_object });
+								m_gui_thread_control?.Invoke(m_object_callback, new object[] { local_object });
 							}
-							if (m_callback3 != null)
+							if (m_object_array_callback != null)
 							{
 								if (local_object != null)
 								{
 									if (local_object.GetType() == typeof(object[]))
-										m_gui_thread_control?.Invoke(m_callback3, new object[] { (object[])local_object });
+										m_gui_thread_control?.Invoke(m_object_array_callback, new object[] { (object[])local_object });
 								}
-								else m_gui_thread_control?.Invoke(m_callback3, new object[] { (object[])local_object });
+								else m_gui_thread_control?.Invoke(m_object_array_callback, new object[] { (object[])local_object });
 							}
 						}
 						catch { }
 					}
 					else
 					{
-						m_callback1?.Invoke();
-						m_callback2?.Invoke(local_object);
-						if (m_callback3 != null)
+						m_void_callback?.Invoke();
+						m_object_callback?.Invoke(local_object);
+						if (m_object_array_callback != null)
 						{
 							if (local_object != null)
 							{
 								if (local_object.GetType() == typeof(object[]))
-									m_callback3.Invoke((object[])local_object);
+									m_object_array_callback.Invoke((object[])local_object);
 							}
-							else m_callback3.Invoke((object[])local_object);
+							else m_object_array_callback.Invoke((object[])local_object);
 						}
 					}
 				}

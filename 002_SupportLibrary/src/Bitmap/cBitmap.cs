@@ -78,7 +78,7 @@ namespace SupportLibrary.Bitmap
         public static unsafe void ReplaceColorUnsafe(System.Drawing.Bitmap bitmap, System.Drawing.Color originalColor, System.Drawing.Color replacementColor, Rectangle replace_clip)
         {
             byte[] _orgColor = new byte[] { originalColor.B, originalColor.G, originalColor.R, originalColor.A };
-            byte[] _diffColor = new byte[] { replacementColor.B, replacementColor.G, replacementColor.R, replacementColor.A };
+            byte[] _replacementColor = new byte[] { replacementColor.B, replacementColor.G, replacementColor.R, replacementColor.A };
             // Locks the whole image rather than the clip so offsets map directly to image x and y;
             // the clip test below does the limiting.
             BitmapData data = bitmap.LockBits(new Rectangle(Point.Empty, bitmap.Size), ImageLockMode.ReadWrite, bitmap.PixelFormat);
@@ -101,20 +101,20 @@ namespace SupportLibrary.Bitmap
                     currentY = ((int)(curStart - scan0)) / data.Stride;
                     if (replace_clip.Contains(currentX, currentY) == true)
                     {
-                        bool IsEquald = true;
+                        bool is_equal = true;
                         for (int i = 0; i < 3; i++)
                         {
                             if (curStart[i] != _orgColor[i])
                             {
-                                IsEquald = false;
+                                is_equal = false;
                                 break;
                             }
                         }
-                        if (IsEquald)
+                        if (is_equal)
                         {
                             for (int i = 0; i < 3; i++)
                             {
-                                curStart[i] = _diffColor[i];
+                                curStart[i] = _replacementColor[i];
                             }
                         }
                     }

@@ -235,11 +235,11 @@ namespace SupportLibrary.LimitedText
 			{
 				if (this.m_extend_to_number_of_nibbles.Length > 0)
 				{
-					foreach (UInt32 nnn in this.m_extend_to_number_of_nibbles)
+					foreach (UInt32 number_of_nibbles in this.m_extend_to_number_of_nibbles)
 					{
-						if (text.Length <= nnn)
+						if (text.Length <= number_of_nibbles)
 						{
-							while (text.Length < nnn)
+							while (text.Length < number_of_nibbles)
 							{
 								text = "0" + text;
 							}

@@ -50,7 +50,7 @@ namespace SupportLibrary.Time
         }
 
         private static bool timePeriod_is_set = false;
-        private static int setted_period = 0;
+        private static int set_period = 0;
         internal static bool StartTimePeriod(int period)
         {
             if (is_valid)
@@ -64,7 +64,7 @@ namespace SupportLibrary.Time
                         timePeriod_is_set = true;
                         // Kept because timeEndPeriod must receive exactly the period passed to
                         // timeBeginPeriod.
-                        setted_period = period;
+                        set_period = period;
                     }
                 }
                 return timePeriod_is_set;
@@ -78,7 +78,7 @@ namespace SupportLibrary.Time
             {
                 if (timePeriod_is_set == true)
                 {
-                    if (timeEndPeriod(setted_period) == 0)
+                    if (timeEndPeriod(set_period) == 0)
                     {
                         timePeriod_is_set = false;
                     }
