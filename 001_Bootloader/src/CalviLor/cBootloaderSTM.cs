@@ -1660,7 +1660,7 @@ namespace Bootloader.CalviLor
                 {
                     // Each port's register block is 0x400 bytes apart from the next, counted from
                     // the port A base.
-                    int mode_reg_addr = ((int)0x58020400) + (port * 0x400);
+                    int mode_reg_addr = 0x58020400 + (port * 0x400);
                     int mode_reg = 0;
                     if (ReadRegister(mode_reg_addr, ref mode_reg))
                     {
@@ -1676,7 +1676,7 @@ namespace Bootloader.CalviLor
 
         private bool SetGPIOOutput(int port, int io, bool set)
         {
-            int outreg_addr = ((int)0x58020400) + (port * 0x400) + 0x18;
+            int outreg_addr = 0x58020400 + (port * 0x400) + 0x18;
             int outreg = 0;
             if (set == true)
             {

@@ -188,11 +188,11 @@ namespace SupportLibrary.ArrayConvert
                         if (msb_first == true)
                         {
                             // Shift binds looser than subtraction, so this is byte << (56 - ii*8).
-                            ret_val |= (UInt64)(((UInt64)array[ii + index_offset]) << 56 - ii * 8);
+                            ret_val |= ((UInt64)array[ii + index_offset]) << 56 - ii * 8;
                         }
                         else
                         {
-                            ret_val |= (UInt64)(((UInt64)array[ii + index_offset]) << ii * 8);
+                            ret_val |= ((UInt64)array[ii + index_offset]) << ii * 8;
                         }
                     }
                 }
@@ -218,11 +218,11 @@ namespace SupportLibrary.ArrayConvert
                     {
                         if (msb_first == true)
                         {
-                            ret_val |= (UInt32)(((UInt32)array[ii + index_offset]) << 24 - ii * 8);
+                            ret_val |= ((UInt32)array[ii + index_offset]) << 24 - ii * 8;
                         }
                         else
                         {
-                            ret_val |= (UInt32)(((UInt32)array[ii + index_offset]) << ii * 8);
+                            ret_val |= ((UInt32)array[ii + index_offset]) << ii * 8;
                         }
                     }
                 }
@@ -252,11 +252,11 @@ namespace SupportLibrary.ArrayConvert
                     {
                         if (msb_first == true)
                         {
-                            ret_val |= (UInt32)(((UInt32)array[ii + index_offset]) << 8 - ii * 8);
+                            ret_val |= ((UInt32)array[ii + index_offset]) << 8 - ii * 8;
                         }
                         else
                         {
-                            ret_val |= (UInt32)(((UInt32)array[ii + index_offset]) << ii * 8);
+                            ret_val |= ((UInt32)array[ii + index_offset]) << ii * 8;
                         }
                     }
                 }
@@ -285,11 +285,11 @@ namespace SupportLibrary.ArrayConvert
                     {
                         if (msb_first == true)
                         {
-                            ret_val |= (UInt32)(((UInt32)array[ii + index_offset]) << 0 - ii * 8);
+                            ret_val |= ((UInt32)array[ii + index_offset]) << 0 - ii * 8;
                         }
                         else
                         {
-                            ret_val |= (UInt32)(((UInt32)array[ii + index_offset]) << ii * 8);
+                            ret_val |= ((UInt32)array[ii + index_offset]) << ii * 8;
                         }
                     }
                 }
@@ -321,11 +321,11 @@ namespace SupportLibrary.ArrayConvert
                         {
                             // The byte is widened to Int64 before shifting so shifts up to 56 keep
                             // all bits.
-                            ret_val |= (Int64)(((Int64)array[ii + index_offset]) << 56 - ii * 8);
+                            ret_val |= ((Int64)array[ii + index_offset]) << 56 - ii * 8;
                         }
                         else
                         {
-                            ret_val |= (Int64)(((Int64)array[ii + index_offset]) << ii * 8);
+                            ret_val |= ((Int64)array[ii + index_offset]) << ii * 8;
                         }
                     }
                 }
@@ -355,11 +355,11 @@ namespace SupportLibrary.ArrayConvert
                     {
                         if (msb_first == true)
                         {
-                            ret_val |= (Int32)(((Int32)array[ii + index_offset]) << 24 - ii * 8);
+                            ret_val |= ((Int32)array[ii + index_offset]) << 24 - ii * 8;
                         }
                         else
                         {
-                            ret_val |= (Int32)(((Int32)array[ii + index_offset]) << ii * 8);
+                            ret_val |= ((Int32)array[ii + index_offset]) << ii * 8;
                         }
                     }
                 }
@@ -388,11 +388,11 @@ namespace SupportLibrary.ArrayConvert
                     {
                         if (msb_first == true)
                         {
-                            ret_val |= (Int32)(((Int32)array[ii + index_offset]) << 8 - ii * 8);
+                            ret_val |= ((Int32)array[ii + index_offset]) << 8 - ii * 8;
                         }
                         else
                         {
-                            ret_val |= (Int32)(((Int32)array[ii + index_offset]) << ii * 8);
+                            ret_val |= ((Int32)array[ii + index_offset]) << ii * 8;
                         }
                     }
                 }
@@ -421,11 +421,11 @@ namespace SupportLibrary.ArrayConvert
                     {
                         if (msb_first == true)
                         {
-                            ret_val |= (Int32)(((Int32)array[ii + index_offset]) << 0 - ii * 8);
+                            ret_val |= ((Int32)array[ii + index_offset]) << 0 - ii * 8;
                         }
                         else
                         {
-                            ret_val |= (Int32)(((Int32)array[ii + index_offset]) << ii * 8);
+                            ret_val |= ((Int32)array[ii + index_offset]) << ii * 8;
                         }
                     }
                 }
@@ -459,11 +459,11 @@ namespace SupportLibrary.ArrayConvert
                         {
                             if (msb_first == true)
                             {
-                                ret_val |= (UInt64)(((UInt64)array[ii + index_offset].Value) << 56 - ii * 8);
+                                ret_val |= ((UInt64)array[ii + index_offset].Value) << 56 - ii * 8;
                             }
                             else
                             {
-                                ret_val |= (UInt64)(((UInt64)array[ii + index_offset].Value) << ii * 8);
+                                ret_val |= ((UInt64)array[ii + index_offset].Value) << ii * 8;
                             }
                         }
                     }
@@ -495,11 +495,11 @@ namespace SupportLibrary.ArrayConvert
                         {
                             if (msb_first == true)
                             {
-                                ret_val |= (UInt32)(((UInt32)array[ii + index_offset].Value) << 24 - ii * 8);
+                                ret_val |= ((UInt32)array[ii + index_offset].Value) << 24 - ii * 8;
                             }
                             else
                             {
-                                ret_val |= (UInt32)(((UInt32)array[ii + index_offset].Value) << ii * 8);
+                                ret_val |= ((UInt32)array[ii + index_offset].Value) << ii * 8;
                             }
                         }
                     }
@@ -531,11 +531,11 @@ namespace SupportLibrary.ArrayConvert
                         {
                             if (msb_first == true)
                             {
-                                ret_val |= (UInt32)(((UInt32)array[ii + index_offset].Value) << 8 - ii * 8);
+                                ret_val |= ((UInt32)array[ii + index_offset].Value) << 8 - ii * 8;
                             }
                             else
                             {
-                                ret_val |= (UInt32)(((UInt32)array[ii + index_offset].Value) << ii * 8);
+                                ret_val |= ((UInt32)array[ii + index_offset].Value) << ii * 8;
                             }
                         }
                     }
@@ -567,11 +567,11 @@ namespace SupportLibrary.ArrayConvert
                         {
                             if (msb_first == true)
                             {
-                                ret_val |= (UInt32)(((UInt32)array[ii + index_offset].Value) << 0 - ii * 8);
+                                ret_val |= ((UInt32)array[ii + index_offset].Value) << 0 - ii * 8;
                             }
                             else
                             {
-                                ret_val |= (UInt32)(((UInt32)array[ii + index_offset].Value) << ii * 8);
+                                ret_val |= ((UInt32)array[ii + index_offset].Value) << ii * 8;
                             }
                         }
                     }
@@ -604,11 +604,11 @@ namespace SupportLibrary.ArrayConvert
                         {
                             if (msb_first == true)
                             {
-                                ret_val |= (Int64)(((Int64)array[ii + index_offset].Value) << 56 - ii * 8);
+                                ret_val |= ((Int64)array[ii + index_offset].Value) << 56 - ii * 8;
                             }
                             else
                             {
-                                ret_val |= (Int64)(((Int64)array[ii + index_offset].Value) << ii * 8);
+                                ret_val |= ((Int64)array[ii + index_offset].Value) << ii * 8;
                             }
                         }
                     }
@@ -640,11 +640,11 @@ namespace SupportLibrary.ArrayConvert
                         {
                             if (msb_first == true)
                             {
-                                ret_val |= (Int32)(((Int32)array[ii + index_offset].Value) << 24 - ii * 8);
+                                ret_val |= ((Int32)array[ii + index_offset].Value) << 24 - ii * 8;
                             }
                             else
                             {
-                                ret_val |= (Int32)(((Int32)array[ii + index_offset].Value) << ii * 8);
+                                ret_val |= ((Int32)array[ii + index_offset].Value) << ii * 8;
                             }
                         }
                     }
@@ -676,11 +676,11 @@ namespace SupportLibrary.ArrayConvert
                         {
                             if (msb_first == true)
                             {
-                                ret_val |= (Int32)(((Int32)array[ii + index_offset].Value) << 8 - ii * 8);
+                                ret_val |= ((Int32)array[ii + index_offset].Value) << 8 - ii * 8;
                             }
                             else
                             {
-                                ret_val |= (Int32)(((Int32)array[ii + index_offset].Value) << ii * 8);
+                                ret_val |= ((Int32)array[ii + index_offset].Value) << ii * 8;
                             }
                         }
                     }
@@ -712,11 +712,11 @@ namespace SupportLibrary.ArrayConvert
                         {
                             if (msb_first == true)
                             {
-                                ret_val |= (Int32)(((Int32)array[ii + index_offset].Value) << 0 - ii * 8);
+                                ret_val |= ((Int32)array[ii + index_offset].Value) << 0 - ii * 8;
                             }
                             else
                             {
-                                ret_val |= (Int32)(((Int32)array[ii + index_offset].Value) << ii * 8);
+                                ret_val |= ((Int32)array[ii + index_offset].Value) << ii * 8;
                             }
                         }
                     }

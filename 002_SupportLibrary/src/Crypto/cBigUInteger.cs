@@ -983,7 +983,7 @@ namespace SupportLibrary.Crypto
 
             if (USE_ALWAYS_BIGGER_VARIABLES)
             {
-                UInt64 v1 = (UInt64)(a);
+                UInt64 v1 = a;
                 for (int i = 0; i < this.m_num_digits; i++)
                 {
                     UInt64 v2;

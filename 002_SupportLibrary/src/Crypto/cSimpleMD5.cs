@@ -17,23 +17,23 @@ namespace SupportLibrary.Crypto
         // for i from 0 to 63
         //     K[i] = floor(abs(sin(i + 1)) × (2 pow 32))
 
-        private static uint[] K = new[] {
-        unchecked((uint)0xd76aa478), unchecked((uint)0xe8c7b756), unchecked((uint)0x242070db), unchecked((uint)0xc1bdceee),
-        unchecked((uint)0xf57c0faf), unchecked((uint)0x4787c62a), unchecked((uint)0xa8304613), unchecked((uint)0xfd469501),
-        unchecked((uint)0x698098d8), unchecked((uint)0x8b44f7af), unchecked((uint)0xffff5bb1), unchecked((uint)0x895cd7be),
-        unchecked((uint)0x6b901122), unchecked((uint)0xfd987193), unchecked((uint)0xa679438e), unchecked((uint)0x49b40821),
-        unchecked((uint)0xf61e2562), unchecked((uint)0xc040b340), unchecked((uint)0x265e5a51), unchecked((uint)0xe9b6c7aa),
-        unchecked((uint)0xd62f105d), unchecked((uint)0x02441453), unchecked((uint)0xd8a1e681), unchecked((uint)0xe7d3fbc8),
-        unchecked((uint)0x21e1cde6), unchecked((uint)0xc33707d6), unchecked((uint)0xf4d50d87), unchecked((uint)0x455a14ed),
-        unchecked((uint)0xa9e3e905), unchecked((uint)0xfcefa3f8), unchecked((uint)0x676f02d9), unchecked((uint)0x8d2a4c8a),
-        unchecked((uint)0xfffa3942), unchecked((uint)0x8771f681), unchecked((uint)0x6d9d6122), unchecked((uint)0xfde5380c),
-        unchecked((uint)0xa4beea44), unchecked((uint)0x4bdecfa9), unchecked((uint)0xf6bb4b60), unchecked((uint)0xbebfbc70),
-        unchecked((uint)0x289b7ec6), unchecked((uint)0xeaa127fa), unchecked((uint)0xd4ef3085), unchecked((uint)0x04881d05),
-        unchecked((uint)0xd9d4d039), unchecked((uint)0xe6db99e5), unchecked((uint)0x1fa27cf8), unchecked((uint)0xc4ac5665),
-        unchecked((uint)0xf4292244), unchecked((uint)0x432aff97), unchecked((uint)0xab9423a7), unchecked((uint)0xfc93a039),
-        unchecked((uint)0x655b59c3), unchecked((uint)0x8f0ccc92), unchecked((uint)0xffeff47d), unchecked((uint)0x85845dd1),
-        unchecked((uint)0x6fa87e4f), unchecked((uint)0xfe2ce6e0), unchecked((uint)0xa3014314), unchecked((uint)0x4e0811a1),
-        unchecked((uint)0xf7537e82), unchecked((uint)0xbd3af235), unchecked((uint)0x2ad7d2bb), unchecked((uint)0xeb86d391)
+        private static uint[] K = new uint[] {
+        0xd76aa478, 0xe8c7b756, 0x242070db, 0xc1bdceee,
+        0xf57c0faf, 0x4787c62a, 0xa8304613, 0xfd469501,
+        0x698098d8, 0x8b44f7af, 0xffff5bb1, 0x895cd7be,
+        0x6b901122, 0xfd987193, 0xa679438e, 0x49b40821,
+        0xf61e2562, 0xc040b340, 0x265e5a51, 0xe9b6c7aa,
+        0xd62f105d, 0x02441453, 0xd8a1e681, 0xe7d3fbc8,
+        0x21e1cde6, 0xc33707d6, 0xf4d50d87, 0x455a14ed,
+        0xa9e3e905, 0xfcefa3f8, 0x676f02d9, 0x8d2a4c8a,
+        0xfffa3942, 0x8771f681, 0x6d9d6122, 0xfde5380c,
+        0xa4beea44, 0x4bdecfa9, 0xf6bb4b60, 0xbebfbc70,
+        0x289b7ec6, 0xeaa127fa, 0xd4ef3085, 0x04881d05,
+        0xd9d4d039, 0xe6db99e5, 0x1fa27cf8, 0xc4ac5665,
+        0xf4292244, 0x432aff97, 0xab9423a7, 0xfc93a039,
+        0x655b59c3, 0x8f0ccc92, 0xffeff47d, 0x85845dd1,
+        0x6fa87e4f, 0xfe2ce6e0, 0xa3014314, 0x4e0811a1,
+        0xf7537e82, 0xbd3af235, 0x2ad7d2bb, 0xeb86d391
         };
 
         // commonly known as 512 bits
@@ -239,28 +239,27 @@ namespace SupportLibrary.Crypto
 
                                 for (uint i = 0; i < 64; i++)
                                 {
-                                    uint temp_i = i;
                                     uint F;
                                     uint g;
 
                                     // Each group of 16 steps has its own mixing function and
                                     // message-word order. g always stays in 0..15, so g * 4 + 3
                                     // stays inside the 64-byte chunk.
-                                    if (temp_i <= 15)
+                                    if (i <= 15)
                                     {
                                         F = tempD ^ (tempB & (tempC ^ tempD));
                                         g = i;
                                     }
                                     else
                                     {
-                                        if (temp_i >= 16 && temp_i <= 31)
+                                        if (i >= 16 && i <= 31)
                                         {
                                             F = tempC ^ (tempD & (tempB ^ tempC));
                                             g = (5 * i + 1) % 16;
                                         }
                                         else
                                         {
-                                            if (temp_i >= 32 && temp_i <= 47)
+                                            if (i >= 32 && i <= 47)
                                             {
                                                 F = tempB ^ tempC ^ tempD;
                                                 g = (3 * i + 5) % 16;

@@ -150,9 +150,7 @@ namespace SupportLibrary.Crypto
                 System.Numerics.BigInteger big_data_in = new System.Numerics.BigInteger(data_in.Serialize(true));
                 System.Numerics.BigInteger big_mod = new System.Numerics.BigInteger(m_rsa_modulus.Serialize(true));
                 System.Numerics.BigInteger big_pub = new System.Numerics.BigInteger(m_public_key.Serialize(true));
-                System.Numerics.BigInteger big_data_out;
-                big_data_out = System.Numerics.BigInteger.ModPow(big_data_in, big_pub, big_mod);
-                return big_data_out.ToByteArray();
+                return System.Numerics.BigInteger.ModPow(big_data_in, big_pub, big_mod).ToByteArray();
             }
             return cBigUInteger.ExponationModulo(data_in, m_rsa_modulus, m_public_key).Serialize(false);
         }
@@ -177,9 +175,7 @@ namespace SupportLibrary.Crypto
                 System.Numerics.BigInteger big_data_in = new System.Numerics.BigInteger(data_in.Serialize(true));
                 System.Numerics.BigInteger big_mod = new System.Numerics.BigInteger(m_rsa_modulus.Serialize(true));
                 System.Numerics.BigInteger big_priv = new System.Numerics.BigInteger(m_private_key.Serialize(true));
-                System.Numerics.BigInteger big_data_out;
-                big_data_out = System.Numerics.BigInteger.ModPow(big_data_in, big_priv, big_mod);
-                return big_data_out.ToByteArray();
+                return System.Numerics.BigInteger.ModPow(big_data_in, big_priv, big_mod).ToByteArray();
             }
             return cBigUInteger.ExponationModulo(data_in, m_rsa_modulus, m_private_key).Serialize(false);
         }

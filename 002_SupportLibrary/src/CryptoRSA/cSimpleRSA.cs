@@ -38,8 +38,7 @@ namespace SupportLibrary.CryptoRSA
 				return (new byte[0]);
 			}
 
-			byte[] bytes = cBigUInteger.ExponationModulo(new cBigUInteger(data_to_encrypt, false), this.m_rsa_modulus, this.m_public_key).Serialize();
-			return (bytes);
+			return (cBigUInteger.ExponationModulo(new cBigUInteger(data_to_encrypt, false), this.m_rsa_modulus, this.m_public_key).Serialize());
 		}
 
 		public byte[] Decrypt(byte[] data_to_decrypt)
@@ -54,8 +53,7 @@ namespace SupportLibrary.CryptoRSA
 				return (new byte[0]);
 			}
 
-			byte[] bytes = cBigUInteger.ExponationModulo(new cBigUInteger(data_to_decrypt, false), this.m_rsa_modulus, this.m_private_key).Serialize();
-			return (bytes);
+			return (cBigUInteger.ExponationModulo(new cBigUInteger(data_to_decrypt, false), this.m_rsa_modulus, this.m_private_key).Serialize());
 		}
 
 		public byte[] Sign(byte[] data_to_sign, bool use_hash = true)
@@ -78,8 +76,7 @@ namespace SupportLibrary.CryptoRSA
 				}
 			}
 
-			byte[] bytes = cBigUInteger.ExponationModulo(new cBigUInteger(data_to_sign, false), this.m_rsa_modulus, this.m_private_key).Serialize();
-			return (bytes);
+			return (cBigUInteger.ExponationModulo(new cBigUInteger(data_to_sign, false), this.m_rsa_modulus, this.m_private_key).Serialize());
 		}
 
 		public bool Verify(byte[] data_to_verify, byte[] data_signature, bool use_hash = true)
