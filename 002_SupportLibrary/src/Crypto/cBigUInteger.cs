@@ -108,7 +108,7 @@ namespace SupportLibrary.Crypto
         /// </summary>
         public byte[] Serialize(bool add_0x00_when_msb_is_1 = false)
         {
-            int length = this.m_num_digits * 4;
+            int length = this.m_num_digits * DIGIT_SIZE_IN_BYTES;
 
             if (this.m_num_digits > 0)
             {
@@ -135,9 +135,9 @@ namespace SupportLibrary.Crypto
 
             for (int i = 0; i < this.m_num_digits; i++)
             {
-                for (int j = 0; j < 4; j++)
+                for (int j = 0; j < DIGIT_SIZE_IN_BYTES; j++)
                 {
-                    int k = (i * 4) + j;
+                    int k = (i * DIGIT_SIZE_IN_BYTES) + j;
                     data[k] = (byte)((this.m_digits[i] >> (j * 8)) & 0xff);
                 }
             }
@@ -167,9 +167,9 @@ namespace SupportLibrary.Crypto
                 this.m_digits[i] = 0;
                 if (data != null)
                 {
-                    for (int j = 0; j < 4; j++)
+                    for (int j = 0; j < DIGIT_SIZE_IN_BYTES; j++)
                     {
-                        int k = (i * 4) + j;
+                        int k = (i * DIGIT_SIZE_IN_BYTES) + j;
 
                         if (reverse_order)
                         {
@@ -210,7 +210,7 @@ namespace SupportLibrary.Crypto
                 return serialized_data.ToArray();
             }
 
-            int length = (this.m_num_digits * 4) - m_num_serialized_bytes;
+            int length = (this.m_num_digits * DIGIT_SIZE_IN_BYTES) - m_num_serialized_bytes;
 
             if (length < 0)
             {
@@ -224,8 +224,8 @@ namespace SupportLibrary.Crypto
             for (int i = 0; i < length; i++)
             {
                 int j = this.m_num_serialized_bytes;
-                int k = j / 4;
-                int l = j % 4;
+                int k = j / DIGIT_SIZE_IN_BYTES;
+                int l = j % DIGIT_SIZE_IN_BYTES;
 
                 serialized_data.Add((byte)((this.m_digits[k] >> (l * 8)) & 0xff));
 
@@ -253,8 +253,8 @@ namespace SupportLibrary.Crypto
             for (int i = 0; i < data_block.Length; i++)
             {
                 int j = this.m_num_deserialized_bytes;
-                int k = j / 4;
-                int l = j % 4;
+                int k = j / DIGIT_SIZE_IN_BYTES;
+                int l = j % DIGIT_SIZE_IN_BYTES;
 
                 if (l == 0)
                 {
@@ -1092,11 +1092,11 @@ namespace SupportLibrary.Crypto
                     {
                         v1_borrow = 1;
                         // A negative difference is brought back into digit range by adding 2^32,
-                        // written as 0xffffffff + 1. For example, 0 - 1 becomes 0xFFFFFFFF with
+                        // written as DIGIT_MAX_VALUE + 1. For example, 0 - 1 becomes 0xFFFFFFFF with
                         // borrow 1.
-                        v1 = v1 + 0xffffffff + 1;
+                        v1 = v1 + DIGIT_MAX_VALUE + 1;
                     }
-                    this.m_digits[i] = (UInt32)(v1 & 0xffffffff);
+                    this.m_digits[i] = (UInt32)(v1 & DIGIT_MAX_VALUE);
                 }
             }
             else
@@ -1149,9 +1149,9 @@ namespace SupportLibrary.Crypto
                     else
                     {
                         v1_borrow = 1;
-                        v1 = v1 + 0xffffffff + 1;
+                        v1 = v1 + DIGIT_MAX_VALUE + 1;
                     }
-                    this.m_digits[i] = (UInt32)(v1 & 0xffffffff);
+                    this.m_digits[i] = (UInt32)(v1 & DIGIT_MAX_VALUE);
                     if (v1_borrow == 0)
                     {
                         break;
