@@ -1242,48 +1242,48 @@ namespace SupportLibrary.Crypto
                 {
                     int split_length = (sm >> 1);
 
-                    cBigUInteger a1 = new cBigUInteger();
-                    cBigUInteger a0 = new cBigUInteger();
-                    cBigUInteger l1 = new cBigUInteger();
-                    cBigUInteger l0 = new cBigUInteger();
+                    cBigUInteger this_low = new cBigUInteger();
+                    cBigUInteger this_high = new cBigUInteger();
+                    cBigUInteger a_low = new cBigUInteger();
+                    cBigUInteger a_high = new cBigUInteger();
 
-                    // GetSplitted fills its first argument with the low digits. Here a1 and l1
-                    // therefore hold the low halves, and a0 and l0 the high halves.
-                    this.GetSplitted(ref a1, ref a0, split_length);
-                    a.GetSplitted(ref l1, ref l0, split_length);
+                    // GetSplitted fills its first argument with the low digits and its second with
+                    // the high digits.
+                    this.GetSplitted(ref this_low, ref this_high, split_length);
+                    a.GetSplitted(ref a_low, ref a_high, split_length);
 
-                    a1.TrimSize();
-                    a0.TrimSize();
-                    l1.TrimSize();
-                    l0.TrimSize();
+                    this_low.TrimSize();
+                    this_high.TrimSize();
+                    a_low.TrimSize();
+                    a_high.TrimSize();
 
-                    cBigUInteger z2 = new cBigUInteger(a0);
-                    z2.Multiply(l0);
+                    cBigUInteger high_product = new cBigUInteger(this_high);
+                    high_product.Multiply(a_high);
 
-                    cBigUInteger z1 = new cBigUInteger(a1);
-                    z1.Multiply(l1);
+                    cBigUInteger low_product = new cBigUInteger(this_low);
+                    low_product.Multiply(a_low);
 
-                    a0.Add(a1);
-                    l0.Add(l1);
+                    this_high.Add(this_low);
+                    a_high.Add(a_low);
 
-                    // z0 = (low+high)*(low'+high') - high*high' - low*low', which is the cross
-                    // term. Both subtractions assume this order of steps.
-                    cBigUInteger z0 = new cBigUInteger(a0);
-                    z0.Multiply(l0);
-                    z0.Subtract(z2);
-                    z0.Subtract(z1);
+                    // The cross term is (low+high)*(low'+high') - high*high' - low*low'. Both
+                    // subtractions assume this order of steps.
+                    cBigUInteger cross_product = new cBigUInteger(this_high);
+                    cross_product.Multiply(a_high);
+                    cross_product.Subtract(high_product);
+                    cross_product.Subtract(low_product);
 
                     // Puts the pieces together as low product + high product * 2^(64*split) +
                     // cross term * 2^(32*split).
-                    z1.AddLShifted(z2, 2 * split_length);
-                    z1.AddLShifted(z0, split_length);
+                    low_product.AddLShifted(high_product, 2 * split_length);
+                    low_product.AddLShifted(cross_product, split_length);
 
                     if (autosize)
                     {
-                        z1.TrimSize();
+                        low_product.TrimSize();
                     }
 
-                    this.Set(z1);
+                    this.Set(low_product);
                 }
                 else
                 {
@@ -1596,8 +1596,8 @@ namespace SupportLibrary.Crypto
                 // window's top digit lines up with the top used digit of the dividend.
                 int bmp = m;
                 int bmp1 = bmp + 1;
-                int bmp1_m1 = bmp - 1;
-                int bpbmp = n - 1 - bmp1_m1;
+                int bmp_m1 = bmp - 1;
+                int bpbmp = n - 1 - bmp_m1;
                 UInt32 bm1 = a.GetADigit(bmp - 1);
                 // The estimate below is taken as if the window and the divisor were both shifted
                 // left until the divisor's top bit is set; bm1_shifted is the divisor's top digit
@@ -1622,7 +1622,7 @@ namespace SupportLibrary.Crypto
                     // and the top digit of the shifted divisor. This estimate is never below the
                     // true digit and at most two above it, and the loop below corrects it
                     // downward.
-                    UInt64 qj = ((nj.GetTwoDigits(bmp1_m1) << shift) | ((UInt64)nj.GetADigit(bmp1_m1 - 1) >> (DIGIT_SIZE_IN_BITS - shift))) / bm1_shifted;
+                    UInt64 qj = ((nj.GetTwoDigits(bmp_m1) << shift) | ((UInt64)nj.GetADigit(bmp_m1 - 1) >> (DIGIT_SIZE_IN_BITS - shift))) / bm1_shifted;
                     if (qj > 0)
                     {
                         r1 = a1.ShortMultiply(qj);
