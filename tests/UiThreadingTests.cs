@@ -17,6 +17,8 @@ using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Tests
 {
     public class UiThreadingTests
