@@ -170,7 +170,7 @@ namespace SupportLibrary.PropertyGrid
 
       public override TypeConverter.StandardValuesCollection GetStandardValues(ITypeDescriptorContext context)
       {
-        return new StandardValuesCollection(new[] { GetItem((byte)0), GetItem((byte)1), GetItem((byte)2), GetItem((byte)3), GetItem((byte)4), GetItem((byte)5), GetItem((byte)6), GetItem((byte)7), GetItem((byte)8), GetItem((byte)9), GetItem((byte)10), GetItem((byte)11), GetItem((byte)12), GetItem((byte)13), GetItem((byte)14), GetItem((byte)15) });
+        return new StandardValuesCollection(new[] { GetItem(0), GetItem(1), GetItem(2), GetItem(3), GetItem(4), GetItem(5), GetItem(6), GetItem(7), GetItem(8), GetItem(9), GetItem(10), GetItem(11), GetItem(12), GetItem(13), GetItem(14), GetItem(15) });
       }
 
       public override bool GetStandardValuesSupported(ITypeDescriptorContext context)
@@ -229,7 +229,7 @@ namespace SupportLibrary.PropertyGrid
 
       public override TypeConverter.StandardValuesCollection GetStandardValues(ITypeDescriptorContext context)
       {
-        return new StandardValuesCollection(new[] { GetItem((byte)0), GetItem((byte)1), GetItem((byte)2), GetItem((byte)3), GetItem((byte)4), GetItem((byte)5), GetItem((byte)6), GetItem((byte)7), GetItem((byte)8), GetItem((byte)9), GetItem((byte)10), GetItem((byte)11), GetItem((byte)12), GetItem((byte)13), GetItem((byte)14), GetItem((byte)15) });
+        return new StandardValuesCollection(new[] { GetItem(0), GetItem(1), GetItem(2), GetItem(3), GetItem(4), GetItem(5), GetItem(6), GetItem(7), GetItem(8), GetItem(9), GetItem(10), GetItem(11), GetItem(12), GetItem(13), GetItem(14), GetItem(15) });
       }
 
       public override bool GetStandardValuesSupported(ITypeDescriptorContext context)
