@@ -499,11 +499,13 @@ namespace SupportLibrary.ConfigurationHandler
 
             if (search_name != null && config != null)
             {
+                // Spaces are left out as in stored names.
+                search_name = search_name.Replace(" ", "");
                 for (int i = 0; i < config.Count; i++)
                 {
-                    // Case sensitive match on the valid item's name, spaces left out as in stored
-                    // names; invalid raw lines are never found.
-                    if (config[i].m_name == search_name.Replace(" ", "") && config[i].m_valid)
+                    // Case sensitive match on the valid item's name; invalid raw lines are never
+                    // found.
+                    if (config[i].m_name == search_name && config[i].m_valid)
                     {
                         result = i;
                         break;

@@ -42,17 +42,15 @@ namespace SupportLibrary.LogConsole
       // goes to the old or the new file, not to a closed writer.
       lock (debug_lock)
       {
+        // Close if it is already opened and re-open. Reopening closes the old writer first, so
+        // opening twice never leaves two handles open; if that close fails, nothing is opened.
+        if (CloseOutput() == false)
+        {
+          return false;
+        }
+
         try
         {
-          // Close if it is already opened and re-open
-          if (log_writer != null)
-          {
-            // Reopening closes the old writer first, so opening twice never leaves two handles open.
-            log_writer.Flush();
-            log_writer.Close();
-            log_writer = null;
-          }
-
           // Open in append mode
           log_writer = new StreamWriter(log_file, true);
           // Go to the end of the file stream.
